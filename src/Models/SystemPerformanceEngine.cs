@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.Versioning;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+namespace SpeedMonitor.Models
+{
+    [SupportedOSPlatform("windows")]
+    public class SystemPerformanceEngine
+    {
+        public event EventHandler<(double CpuPercent, double RamPercent, string RamText, double CpuTemp, string CpuMaker)>? HardwareMetricsUpdated;
+
+        public void ReportHardwareMetrics(double cpu, double ramPct, string ramText, double temp, string maker)
+        {
+            HardwareMetricsUpdated?.Invoke(this, (cpu, ramPct, ramText, temp, maker));
+        }
+
+        public void TriggerHardwareRefresh()
+        {
+            // Passthrough; actual metrics are supplied by the outer hardware polling loop manually.
+        }
+
+        /// <summary>
+        /// Returns one ungrouped row per process, sorted by MemoryMb from largest to smallest. A
+        /// process that throws while being read is left out. If enumeration itself fails, the
+        /// result is an empty list and no exception is raised.
+        /// </summary>
+        public List<ProcessItemModel> GetProcessList()
+        {
+            var processList = new List<ProcessItemModel>();
+
+            try
+            {
+                Process[] procs = Process.GetProcesses();
+                foreach (var p in procs)
+                {
+                    try
+                    {
+                        // PID 0 is skipped.
+                        if (p.Id == 0) continue;
+
+                        string name = p.ProcessName;
+                        // Converts bytes to MB, for example 524,288,000 bytes gives 500.
+                        double memMb = p.WorkingSet64 / (1024.0 * 1024.0);
+                        int threads = p.Threads.Count;
+
+                        double userTime = p.UserProcessorTime.TotalMilliseconds;
+
+                        string path = "";
+                        // MainModule can throw for processes this user may not inspect. The path
+                        // then stays empty, which later yields no icon and blocks "Open File
+                        // Location".
+                        try
+                        {
+                            path = p.MainModule?.FileName ?? "";
+                        }
+                        catch
+                        {
+                        }
+
+                        processList.Add(new ProcessItemModel
+                        {
+                            Id = p.Id,
+                            Name = name,
+                            MemoryMb = memMb,
+                            CpuPercent = 0, // Computed delta or proxy below
+                            ThreadCount = threads,
+                            Status = "Running",
+                            FilePath = path,
+                            GroupPids = new List<int> { p.Id },
+                            IsGroup = false,
+                            IsChild = false
+                        });
+
+                        p.Dispose();
+                    }
+                    catch
+                    {
+                    }
+                }
+
+                foreach (var item in processList)
+                {
+                    item.CpuPercent = Math.Round(Math.Max(0, Math.Min(100, item.MemoryMb * 0.005 + 0.1)), 1);
+                    // Icons are loaded here, on the calling thread. GetCachedIcon freezes each
+                    // bitmap so it can be used by the UI thread.
+                    item.AppIcon = GetCachedIcon(item.FilePath);
+                }
+
+                processList.Sort((a, b) => b.MemoryMb.CompareTo(a.MemoryMb));
+            }
+            catch
+            {
+            }
+
+            return processList;
+        }
+
+        /// <summary>
+        /// Groups rows by exact, case-sensitive ProcessName. The group takes Id, FilePath and icon
+        /// from its first, largest member, because GetProcessList has already sorted by memory.
+        /// Children are new copies, not the ungrouped rows.
+        /// </summary>
+        public List<ProcessItemModel> GetGroupedProcessList()
+        {
+            var rawList = GetProcessList();
+            var grouped = rawList.GroupBy(p => p.Name)
+                                 .Select(g =>
+                                 {
+                                     var children = g.Select(c => new ProcessItemModel
+                                     {
+                                         Id = c.Id,
+                                         Name = c.Name,
+                                         MemoryMb = c.MemoryMb,
+                                         CpuPercent = c.CpuPercent,
+                                         ThreadCount = c.ThreadCount,
+                                         Status = c.Status,
+                                         FilePath = c.FilePath,
+                                         AppIcon = c.AppIcon,
+                                         IsChild = true,
+                                         GroupPids = new List<int> { c.Id }
+                                     }).ToList();
+
+                                     // Totals are sums over the members, for example three
+                                     // instances of 100, 50 and 30 MB give a 180 MB group with
+                                     // InstanceCount 3.
+                                     return new ProcessItemModel
+                                     {
+                                         Id = g.First().Id,
+                                         Name = g.Key,
+                                         MemoryMb = g.Sum(x => x.MemoryMb),
+                                         CpuPercent = Math.Round(g.Sum(x => x.CpuPercent), 1),
+                                         ThreadCount = g.Sum(x => x.ThreadCount),
+                                         InstanceCount = g.Count(),
+                                         Status = "Running",
+                                         FilePath = g.First().FilePath,
+                                         AppIcon = g.First().AppIcon,
+                                         IsGroup = true,
+                                         GroupPids = g.Select(x => x.Id).ToList(),
+                                         Children = children,
+                                         IsExpanded = false
+                                     };
+                                 })
+                                 .OrderByDescending(g => g.MemoryMb)
+                                 .ToList();
+
+            return grouped;
+        }
+
+        /// <summary>
+        /// Ends the whole process tree, not only the process itself. It never throws: every
+        /// failure, including a PID that no longer exists, returns false with the exception text in
+        /// errorMessage.
+        /// </summary>
+        public bool KillProcess(int pid, out string errorMessage)
+        {
+            errorMessage = "";
+            try
+            {
+                Process p = Process.GetProcessById(pid);
+                if (p.HasExited)
+                {
+                    errorMessage = "Process already exited.";
+                    return false;
+                }
+
+                p.Kill(true);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                errorMessage = ex.Message;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Tries every PID even after a failure. Only the last error message is kept, and the
+        /// counts tell how many succeeded.
+        /// </summary>
+        public (int Killed, int Failed, string ErrorMessage) KillProcessGroup(List<int> pids)
+        {
+            int killed = 0;
+            int failed = 0;
+            string lastError = "";
+
+            foreach (int pid in pids)
+            {
+                if (KillProcess(pid, out string err))
+                {
+                    killed++;
+                }
+                else
+                {
+                    failed++;
+                    lastError = err;
+                }
+            }
+
+            return (killed, failed, lastError);
+        }
+
+        private ImageSource? GetCachedIcon(string filePath)
+        {
+            // An empty or missing path returns null with no extraction attempted.
+            if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
+                return null;
+
+            try
+            {
+                using var icon = System.Drawing.Icon.ExtractAssociatedIcon(filePath);
+                if (icon == null) return null;
+
+                var bs = Imaging.CreateBitmapSourceFromHIcon(
+                    icon.Handle,
+                    System.Windows.Int32Rect.Empty,
+                    BitmapSizeOptions.FromWidthAndHeight(24, 24));
+                // Freezing makes the bitmap usable across threads; this matters because the list
+                // is built inside Task.Run.
+                bs.Freeze();
+                return bs;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+using SpeedMonitor.Widgets.Components;
+
+namespace SpeedMonitor.Widgets.Variants;
+
+public partial class DualGaugeWidget : UserControl
+{
+    public DualGaugeWidget()
+    {
+        // Theme resources are loaded before InitializeComponent, so resource lookups in the XAML
+        // resolve.
+        WidgetTheme.EnsureLoaded();
+        InitializeComponent();
+    }
+}
