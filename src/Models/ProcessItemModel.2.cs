@@ -10,7 +10,7 @@ namespace SpeedMonitor.Models
     /// One row of the process list; a group row sums several instances and owns its rows in
     /// Children, which are flagged with IsChild.
     /// </summary>
-    public class ProcessItemModel : INotifyPropertyChanged
+    public partial class ProcessItemModel : INotifyPropertyChanged
     {
         private int _id;
         private string _name = string.Empty;
@@ -87,13 +87,6 @@ namespace SpeedMonitor.Models
             set { if (_instanceCount != value) { _instanceCount = value; OnPropertyChanged(); OnPropertyChanged(nameof(IsGroup)); OnPropertyChanged(nameof(DisplayName)); OnPropertyChanged(nameof(FormattedId)); OnPropertyChanged(nameof(ExpanderGlyph)); OnPropertyChanged(nameof(ExpanderVisibility)); } }
         }
 
-        /// <summary>
-        /// Not observable; changing the list contents raises no event.
-        /// </summary>
-        public List<int> GroupPids { get; set; } = new();
-
-        public bool IsGroup => InstanceCount > 1;
-
         public bool IsChild
         {
             get => _isChild;
@@ -126,11 +119,6 @@ namespace SpeedMonitor.Models
                 }
             }
         }
-
-        /// <summary>
-        /// A plain list, so adding or removing children does not notify the view on its own.
-        /// </summary>
-        public List<ProcessItemModel> Children { get; set; } = new();
 
         public ImageSource? AppIcon
         {

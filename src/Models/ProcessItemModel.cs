@@ -9,127 +9,10 @@ namespace SpeedMonitor.Models
     /// One row of the process grid: a single process, a group of same-named processes (IsGroup), or
     /// one member shown under an expanded group (IsChild).
     /// </summary>
-    public class ProcessItemModel : INotifyPropertyChanged
+    public partial class ProcessItemModel
     {
-        private double _memoryMb;
-        private double _cpuPercent;
-        private int _threadCount;
-        private int _instanceCount;
-        private string _status = "Running";
-        private ImageSource? _appIcon;
-        private bool _isExpanded;
         private List<int> _groupPids = new();
         private List<ProcessItemModel> _children = new();
-
-        public int Id { get; set; }
-        public string Name { get; set; } = "";
-        /// <summary>
-        /// Only groups show a count, for example Name "chrome" with InstanceCount 5 gives "chrome
-        /// (5)"; single processes and children show the bare name.
-        /// </summary>
-        public string DisplayName => IsGroup && InstanceCount > 0 ? $"{Name} ({InstanceCount})" : Name;
-
-        public double MemoryMb
-        {
-            get => _memoryMb;
-            set
-            {
-                if (_memoryMb != value)
-                {
-                    _memoryMb = value;
-                    OnPropertyChanged();
-                    // The formatted text and the label are computed from MemoryMb, so they are
-                    // raised here too or bound cells would keep showing the old value.
-                    OnPropertyChanged(nameof(FormattedMemory));
-                    OnPropertyChanged(nameof(MemoryIntensityLabel));
-                }
-            }
-        }
-
-        public double CpuPercent
-        {
-            get => _cpuPercent;
-            set
-            {
-                if (_cpuPercent != value)
-                {
-                    _cpuPercent = value;
-                    OnPropertyChanged();
-                    OnPropertyChanged(nameof(FormattedCpu));
-                    OnPropertyChanged(nameof(CpuIntensityLabel));
-                }
-            }
-        }
-
-        public int ThreadCount
-        {
-            get => _threadCount;
-            set
-            {
-                if (_threadCount != value)
-                {
-                    _threadCount = value;
-                    OnPropertyChanged();
-                }
-            }
-        }
-
-        public int InstanceCount
-        {
-            get => _instanceCount;
-            set
-            {
-                if (_instanceCount != value)
-                {
-                    _instanceCount = value;
-                    OnPropertyChanged();
-                    // DisplayName includes InstanceCount, so it must be re-announced when the
-                    // count changes.
-                    OnPropertyChanged(nameof(DisplayName));
-                }
-            }
-        }
-
-        public string Status
-        {
-            get => _status;
-            set
-            {
-                if (_status != value)
-                {
-                    _status = value;
-                    OnPropertyChanged();
-                }
-            }
-        }
-
-        public ImageSource? AppIcon
-        {
-            get => _appIcon;
-            set
-            {
-                if (_appIcon != value)
-                {
-                    _appIcon = value;
-                    OnPropertyChanged();
-                }
-            }
-        }
-
-        public string FilePath { get; set; } = "";
-
-        public bool IsExpanded
-        {
-            get => _isExpanded;
-            set
-            {
-                if (_isExpanded != value)
-                {
-                    _isExpanded = value;
-                    OnPropertyChanged();
-                }
-            }
-        }
 
         public List<int> GroupPids
         {
@@ -153,10 +36,6 @@ namespace SpeedMonitor.Models
         }
 
         public bool IsGroup { get; set; }
-        public bool IsChild { get; set; }
-
-        public string FormattedMemory => $"{MemoryMb:F0} MB";
-        public string FormattedCpu => $"{CpuPercent:F1}%";
 
         /// <summary>
         /// The comparisons are strict, so a value exactly on a threshold falls into the lower band:
@@ -182,13 +61,6 @@ namespace SpeedMonitor.Models
                 if (CpuPercent > 2.0) return "Moderate";
                 return "Low";
             }
-        }
-
-        public event PropertyChangedEventHandler? PropertyChanged;
-
-        protected void OnPropertyChanged([CallerMemberName] string? name = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
     }
 }

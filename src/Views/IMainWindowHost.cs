@@ -11,14 +11,15 @@ namespace SpeedMonitor.Views;
 public interface IMainWindowHost
 {
     /// <summary>
-    /// Shows an alert modal dialog.
+    /// Shows an alert modal dialog. With isHtml the message carries simple markup rather than plain
+    /// text.
     /// </summary>
-    Task ShowAlertModalAsync(string title, string message, string icon = "info", string? details = null, bool showElevate = false);
+    Task ShowAlertModalAsync(string title, string message, string iconType = "info", string? details = null, bool showElevate = false, bool isHtml = false);
 
     /// <summary>
     /// Shows a confirm modal dialog and returns the user's choice.
     /// </summary>
-    Task<bool> ShowConfirmModalAsync(string title, string message, string confirmText = "Confirm", string cancelText = "Cancel", string icon = "warning", string? details = null, bool showElevate = false);
+    Task<bool> ShowConfirmModalAsync(string title, string message, string okText = "Confirm", string cancelText = "Cancel", string iconType = "warning", string? details = null, bool showElevate = false);
 
     void NavigateToPerformance();
     void NavigateToAppDataUsage();

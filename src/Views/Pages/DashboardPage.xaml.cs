@@ -49,7 +49,7 @@ namespace SpeedMonitor.Views.Pages
         private double _smoothedCpu = 24.0;
         private double _smoothedRam = 83.0;
 
-        private SpeedMonitor.Helpers.SpeedUnit _activeSpeedUnit = SpeedMonitor.Helpers.SpeedUnit.MBps;
+        private SpeedMonitor.Helpers.SpeedUnit _activeSpeedUnit = SpeedMonitor.Helpers.SpeedUnit.Megabytes;
 
         private bool _locationDetected = false;
         private bool _dataUsageLoaded = false;
@@ -278,11 +278,11 @@ namespace SpeedMonitor.Views.Pages
             ulong todayTotal = todayIn + todayOut;
             ulong monthTotal = monthIn + monthOut;
 
-            TxtDashTodayUsage.Text = UnitConverterHelper.FormatDataSize((long)todayTotal);
-            TxtDashTodayDetail.Text = $"↓ {UnitConverterHelper.FormatDataSize((long)todayIn)}  ↑ {UnitConverterHelper.FormatDataSize((long)todayOut)}";
+            TxtDashTodayUsage.Text = FormatHelper.FormatDataSize((long)todayTotal);
+            TxtDashTodayDetail.Text = $"↓ {FormatHelper.FormatDataSize((long)todayIn)}  ↑ {FormatHelper.FormatDataSize((long)todayOut)}";
 
-            TxtDashMonthUsage.Text = UnitConverterHelper.FormatDataSize((long)monthTotal);
-            TxtDashMonthDetail.Text = $"↓ {UnitConverterHelper.FormatDataSize((long)monthIn)}  ↑ {UnitConverterHelper.FormatDataSize((long)monthOut)}";
+            TxtDashMonthUsage.Text = FormatHelper.FormatDataSize((long)monthTotal);
+            TxtDashMonthDetail.Text = $"↓ {FormatHelper.FormatDataSize((long)monthIn)}  ↑ {FormatHelper.FormatDataSize((long)monthOut)}";
         }
 
         /// <summary>

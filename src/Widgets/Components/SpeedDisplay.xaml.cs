@@ -5,9 +5,6 @@ using System.Windows.Media;
 
 namespace SpeedMonitor.Widgets.Components;
 
-/// <summary>Direction that drives the icon / accent color and bound value.</summary>
-public enum SpeedDirection { Down, Up }
-
 /// <summary>
 /// Speed display: colored icon + number + unit, bound to the shared monitor data.
 /// </summary>

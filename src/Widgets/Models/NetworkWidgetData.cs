@@ -297,7 +297,7 @@ public sealed class NetworkWidgetData : INotifyPropertyChanged
     /// <summary>Speed as value + unit (value has no unit suffix).</summary>
     public static void Format(double bytesPerSec, SpeedUnit speedUnit, out string value, out string unit)
     {
-        (value, unit) = UnitConverterHelper.FormatSpeedParts(bytesPerSec, speedUnit);
+        (value, unit) = FormatHelper.FormatSpeedParts(bytesPerSec, speedUnit);
     }
 
     /// <summary>
@@ -310,6 +310,6 @@ public sealed class NetworkWidgetData : INotifyPropertyChanged
 
     public static string FormatBytes(double bytes)
     {
-        return UnitConverterHelper.FormatDataSize(bytes);
+        return FormatHelper.FormatDataSize(bytes);
     }
 }

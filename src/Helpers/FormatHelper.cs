@@ -7,7 +7,7 @@ namespace SpeedMonitor.Helpers;
 /// All text output uses the invariant culture, so the decimal separator is always "." whatever the
 /// user's locale.
 /// </summary>
-public static class UnitConverterHelper
+public static class FormatHelper
 {
     private static readonly string[] ByteSpeedUnits =
         new[] { "B/s", "KB/s", "MB/s", "GB/s", "TB/s" };
@@ -155,4 +155,23 @@ public static class UnitConverterHelper
     /// </summary>
     public static string FormatDataSize(double totalBytes)
         => FormatDataSize((long)Math.Max(0, totalBytes));
+
+    /// <summary>
+    /// Hours are not capped at 24, so a two-day session shows "49:05:00"; negative spans show as zero.
+    /// </summary>
+    public static string FormatDuration(TimeSpan duration)
+    {
+        if (duration < TimeSpan.Zero) duration = TimeSpan.Zero;
+        return string.Format(CultureInfo.InvariantCulture, "{0:00}:{1:00}:{2:00}",
+            (int)duration.TotalHours, duration.Minutes, duration.Seconds);
+    }
+
+    /// <summary>
+    /// Trims the name and drops control characters; an empty result becomes "Unknown Adapter".
+    /// </summary>
+    public static string SanitizeAdapterName(string name)
+    {
+        var clean = new string((name ?? string.Empty).Where(c => !char.IsControl(c)).ToArray()).Trim();
+        return clean.Length == 0 ? "Unknown Adapter" : clean;
+    }
 }
