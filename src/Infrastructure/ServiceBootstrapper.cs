@@ -15,6 +15,8 @@ namespace SpeedMonitor.Infrastructure
             services.AddSingleton<ILogService, FileLogService>();
             services.AddSingleton<IErrorHandler, GlobalErrorHandler>();
             services.AddSingleton<INetworkMonitorService, NetworkMonitorService>();
+            services.AddSingleton<IHistoryRepository, SqliteHistoryRepository>();
+            services.AddSingleton<IAppUsageService, AppUsageService>();
             return services.BuildServiceProvider();
         }
     }

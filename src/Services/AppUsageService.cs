@@ -113,7 +113,8 @@ namespace SpeedMonitor.Services
         {
             try
             {
-                return await _engine.GetSystemDataUsageAsync(timeframe);
+                var usage = await _engine.GetSystemDataUsageAsync(timeframe);
+                return (usage.DownloadBytes, usage.UploadBytes, usage.TotalBytes);
             }
             catch (Exception ex)
             {

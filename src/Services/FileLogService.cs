@@ -38,14 +38,20 @@ namespace SpeedMonitor.Services
 
         public LogLevel MinimumLevel { get; set; } = LogLevel.Info;
 
+        /// <summary>
+        /// The program's folder under %LOCALAPPDATA%; the logs go in its Logs subfolder and the
+        /// history database beside them.
+        /// </summary>
+        public static string AppDataDirectory => Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "TalvorixSpeedMonitor");
+
         public FileLogService(
             string? logDirectory = null,
             string logFileBaseName = "talvorix_speedmonitor")
         {
             _logFileBaseName = logFileBaseName;
-            _logDirectory    = logDirectory ?? Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "TalvorixSpeedMonitor", "Logs");
+            _logDirectory    = logDirectory ?? Path.Combine(AppDataDirectory, "Logs");
             // Created before the path is built and the writer opened, so the first write has a
             // directory.
             Directory.CreateDirectory(_logDirectory);

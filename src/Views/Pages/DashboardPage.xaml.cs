@@ -185,12 +185,12 @@ namespace SpeedMonitor.Views.Pages
                 if (_appUsageService != null)
                 {
                     var todayUsage = await _appUsageService.GetSystemDataUsageAsync(UsageTimeframe.Today);
-                    long todayIn = todayUsage.bytesIn;
-                    long todayOut = todayUsage.bytesOut;
+                    long todayIn = todayUsage.DownloadBytes;
+                    long todayOut = todayUsage.UploadBytes;
 
                     var monthUsage = await _appUsageService.GetSystemDataUsageAsync(UsageTimeframe.Last30Days);
-                    long monthIn = monthUsage.bytesIn;
-                    long monthOut = monthUsage.bytesOut;
+                    long monthIn = monthUsage.DownloadBytes;
+                    long monthOut = monthUsage.UploadBytes;
 
                     // Set before the UI update, so a later Loaded skips the reload even if Invoke
                     // fails.
@@ -1174,7 +1174,7 @@ namespace SpeedMonitor.Views.Pages
             try
             {
                 var appData = await _appUsageService.GetAppUsageDataAsync(UsageTimeframe.Today, "", false);
-                var allApps = appData.apps;
+                var allApps = appData.Apps;
                 if (allApps != null && allApps.Count > 0)
                 {
                     // Ranked by TotalBytes and cut to five, matching the five fixed rows. If fewer
