@@ -1180,6 +1180,7 @@ namespace SpeedMonitor.Views.Pages
 
                             // Instant UI Insertion: Insert at the top of the collection directly without reloading to guarantee 100% responsive speed
                             _speedTestHistoryRecords.Insert(0, result);
+                            _historyLoadedOffset++; _historyTotalCount++;
                             for (int i = 1; i < _speedTestHistoryRecords.Count; i++)
                             {
                                 _speedTestHistoryRecords[i].RowIndex = i + 1;
