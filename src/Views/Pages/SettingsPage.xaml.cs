@@ -280,6 +280,8 @@ public partial class SettingsPage : System.Windows.Controls.UserControl, IPageLi
             WindowPositionY = _currentSettings.WindowPositionY,
             CirclePositionX = _currentSettings.CirclePositionX,
             CirclePositionY = _currentSettings.CirclePositionY,
+            HasCompletedInitialSetup = _currentSettings.HasCompletedInitialSetup,
+            SelectedWidgetIndex = _currentSettings.SelectedWidgetIndex,
             SelectedAdapterId = _currentSettings.SelectedAdapterId ?? "AUTO",
             LogLevel = _currentSettings.LogLevel ?? "Info"
         };
