@@ -4,14 +4,33 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.Versioning;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using SpeedMonitor.Helpers;
 
 namespace SpeedMonitor.Models
 {
     [SupportedOSPlatform("windows")]
-    public class SystemPerformanceEngine
+    public class SystemPerformanceEngine : IDisposable
     {
+        private readonly int _refreshMs;
+        private readonly SystemUsageSampler _usage = new();
+        private PeriodicTimer? _timer;
+        private SystemMetricsModel _last = new();
+
+        /// <summary>
+        /// Raised every refreshMs on a pool thread once Start has been called.
+        /// </summary>
+        public event Action<SystemMetricsModel>? MetricsUpdated;
+
+        public SystemPerformanceEngine(int refreshMs)
+        {
+            _refreshMs = refreshMs;
+        }
+
         public event EventHandler<(double CpuPercent, double RamPercent, string RamText, double CpuTemp, string CpuMaker)>? HardwareMetricsUpdated;
 
         public void ReportHardwareMetrics(double cpu, double ramPct, string ramText, double temp, string maker)
@@ -22,6 +41,85 @@ namespace SpeedMonitor.Models
         public void TriggerHardwareRefresh()
         {
             // Passthrough; actual metrics are supplied by the outer hardware polling loop manually.
+        }
+
+        /// <summary>
+        /// Takes a first sample at once, then one every refreshMs until Dispose. The first CPU
+        /// figure is 0, because the first sample only records the baseline.
+        /// </summary>
+        public void Start()
+        {
+            _timer = new PeriodicTimer(TimeSpan.FromMilliseconds(_refreshMs));
+            var timer = _timer;
+            _ = Task.Run(async () =>
+            {
+                do
+                {
+                    MetricsUpdated?.Invoke(Sample());
+                }
+                while (await timer.WaitForNextTickAsync());
+            });
+        }
+
+        public void Dispose()
+        {
+            _timer?.Dispose();
+        }
+
+        /// <summary>
+        /// A new model per sample. Process and thread counts and the kernel32 CPU and memory
+        /// figures are read apart, so a failure in one leaves the other's values in place; CPU and
+        /// memory then keep their previous values.
+        /// </summary>
+        private SystemMetricsModel Sample()
+        {
+            var metrics = new SystemMetricsModel
+            {
+                CpuUsagePercent = _last.CpuUsagePercent,
+                MemoryUsagePercent = _last.MemoryUsagePercent,
+                TotalMemoryGb = _last.TotalMemoryGb,
+                UsedMemoryGb = _last.UsedMemoryGb,
+                AvailableMemoryGb = _last.AvailableMemoryGb
+            };
+
+            try
+            {
+                Process[] procs = Process.GetProcesses();
+                metrics.TotalProcessCount = procs.Length;
+                foreach (var p in procs)
+                {
+                    try
+                    {
+                        metrics.TotalThreadCount += p.Threads.Count;
+                    }
+                    catch
+                    {
+                    }
+                    p.Dispose();
+                }
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                metrics.CpuUsagePercent = _usage.SampleCpu(_last.CpuUsagePercent);
+                if (SystemUsageSampler.TryReadMemory(out ulong total, out ulong available, out double usedPercent))
+                {
+                    const double Gb = 1024.0 * 1024.0 * 1024.0;
+                    metrics.MemoryUsagePercent = usedPercent;
+                    metrics.TotalMemoryGb = total / Gb;
+                    metrics.UsedMemoryGb = (total - available) / Gb;
+                    metrics.AvailableMemoryGb = available / Gb;
+                }
+            }
+            catch
+            {
+            }
+
+            _last = metrics;
+            return metrics;
         }
 
         /// <summary>

@@ -82,7 +82,7 @@ namespace SpeedMonitor.Widgets.Services
             // Old samples are dropped so the first tick after a restart does not count traffic
             // from the idle gap as one burst.
             _lastNicSamples.Clear();
-            _cpuInit = false;
+            _usage.ResetCpuBaseline();
             _tick = 0;
             _lastSample = DateTime.UtcNow;
             RefreshNics();
@@ -145,9 +145,7 @@ namespace SpeedMonitor.Widgets.Services
         private bool _todayOsBusy;
 
         // Non-blocking hardware counter telemetry
-        private long _i0, _k0, _u0;
-        private bool _cpuInit;
-        private double _lastCpu;
+        private readonly SystemUsageSampler _usage = new();
 
         private async Task RefreshTodayFromOsAsync()
         {
@@ -309,62 +307,11 @@ namespace SpeedMonitor.Widgets.Services
 
         #region WinAPI Telemetry
 
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool GetSystemTimes(out long lpIdleTime, out long lpKernelTime, out long lpUserTime);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX m);
-
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
-        private struct MEMORYSTATUSEX
-        {
-            public uint dwLength;
-            public uint dwMemoryLoad;
-            public ulong ullTotalPhys;
-            public ulong ullAvailPhys;
-            public ulong ullTotalPageFile;
-            public ulong ullAvailPageFile;
-            public ulong ullTotalVirtual;
-            public ulong ullAvailVirtual;
-            public ulong ullAvailExtendedVirtual;
-        }
-
-        private double SampleCpu()
-        {
-            // If the call fails, the previous CPU value is kept instead of showing zero.
-            if (!GetSystemTimes(out var idle, out var kernel, out var user)) return Data.CpuUsage;
-            if (_cpuInit)
-            {
-                // Kernel time includes idle time, so busy share is (kernel + user − idle) /
-                // (kernel + user).
-                var total = (user - _u0) + (kernel - _k0);
-                var idleDelta = idle - _i0;
-                if (total > 0)
-                {
-                    var pct = (total - idleDelta) * 100.0 / total;
-                    _lastCpu = Math.Round(Math.Clamp(pct, 0, 100), 1);
-                }
-            }
-            // The first call only records the baseline and returns the previous value, 0 at first.
-            _i0 = idle; _k0 = kernel; _u0 = user; _cpuInit = true;
-            return _lastCpu;
-        }
+        private double SampleCpu() => _usage.SampleCpu(Data.CpuUsage);
 
         private double SampleRam()
         {
-            // dwLength must be set to the struct size before the call or GlobalMemoryStatusEx
-            // fails.
-            var mem = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf(typeof(MEMORYSTATUSEX)) };
-            if (GlobalMemoryStatusEx(ref mem))
-            {
-                if (mem.ullTotalPhys > 0)
-                {
-                    // Example: 16 GB total with 4 GB available gives 75.0.
-                    return Math.Round((mem.ullTotalPhys - mem.ullAvailPhys) * 100.0 / mem.ullTotalPhys, 1);
-                }
-                return mem.dwMemoryLoad;
-            }
-            return Data.RamUsage;
+            return SystemUsageSampler.TryReadMemory(out _, out _, out var usedPercent) ? usedPercent : Data.RamUsage;
         }
         #endregion
 

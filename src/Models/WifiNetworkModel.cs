@@ -1,0 +1,38 @@
+namespace SpeedMonitor.Models
+{
+    /// <summary>
+    /// One visible Wi-Fi network as a scan reports it, with the radio values of its strongest
+    /// access point.
+    /// </summary>
+    public class WifiNetworkModel
+    {
+        public string Ssid { get; set; } = string.Empty;
+        public bool IsConnected { get; set; }
+        /// <summary>
+        /// Left empty by the scan; the page reads the saved key on demand.
+        /// </summary>
+        public string SavedPassword { get; set; } = string.Empty;
+        public string Authentication { get; set; } = string.Empty;
+        public string Encryption { get; set; } = string.Empty;
+        public int SignalPercent { get; set; }
+        public string RadioType { get; set; } = string.Empty;
+        public string Band { get; set; } = string.Empty;
+        public string Channel { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Only an open network without encryption counts as unsecured; open WEP is secured.
+        /// </summary>
+        public bool IsSecured => !Authentication.Equals("Open", StringComparison.OrdinalIgnoreCase)
+                                 || !Encryption.Equals("None", StringComparison.OrdinalIgnoreCase);
+        public string FormattedSignal => $"{SignalPercent}%";
+        public string BandAndChannel => string.IsNullOrEmpty(Band) ? $"Channel {Channel}" : $"{Band} (Channel {Channel})";
+        public string ProtocolDisplay => RadioType switch
+        {
+            "802.11be" => "Wi-Fi 7 (802.11be)",
+            "802.11ax" => "Wi-Fi 6 (802.11ax)",
+            "802.11ac" => "Wi-Fi 5 (802.11ac)",
+            "802.11n" => "Wi-Fi 4 (802.11n)",
+            _ => RadioType
+        };
+    }
+}
