@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using SpeedMonitor.Services;
 using SpeedMonitor.Services.Interfaces;
+using SpeedMonitor.Services.UltimateAdmin;
 
 namespace SpeedMonitor.Infrastructure
 {
@@ -15,6 +16,14 @@ namespace SpeedMonitor.Infrastructure
             services.AddSingleton<ILogService, FileLogService>();
             services.AddSingleton<IErrorHandler, GlobalErrorHandler>();
             services.AddSingleton<INetworkMonitorService, NetworkMonitorService>();
+            services.AddSingleton<IUltimateAdminClient, UltimateAdminClient>();
+            services.AddSingleton<IInstallationService, InstallationService>();
+            services.AddSingleton<INotificationService, NotificationService>();
+            services.AddSingleton<ISupportService, SupportService>();
+            services.AddSingleton<IInquiryService, InquiryService>();
+            services.AddSingleton<IUpdateService, UpdateService>();
+            services.AddSingleton<IAuthService, AuthService>();
+            services.AddSingleton<IDataSyncService, DataSyncService>();
             return services.BuildServiceProvider();
         }
     }

@@ -19,10 +19,10 @@ public interface ISupportService
     /// <summary>
     /// Submits a new support ticket to the Ultimate Admin backend.
     /// </summary>
-    Task<TicketDto> CreateTicketAsync(string subject, string message, string category = "General", string priority = "medium", CancellationToken ct = default);
+    Task<TicketDto?> CreateTicketAsync(string subject, string message, string category = "General", string priority = "medium", CancellationToken ct = default);
 
     /// <summary>
     /// Sends a reply message in an existing ticket.
     /// </summary>
-    Task<TicketMessageDto> SendMessageAsync(string ticketId, string message, CancellationToken ct = default);
+    Task<TicketMessageDto?> SendMessageAsync(string ticketId, string message, CancellationToken ct = default);
 }

@@ -16,15 +16,15 @@ public interface IUltimateAdminClient
     /// <summary>
     /// Sets the API Bearer token for authenticated API requests.
     /// </summary>
-    void SetAccessToken(string token);
+    void SetAccessToken(string? token);
 
     /// <summary>
     /// Gets the currently configured API Bearer token (if any).
     /// </summary>
     string? GetAccessToken();
 
-    Task<T> GetAsync<T>(string endpoint, CancellationToken ct = default);
-    Task<TResponse> PostAsync<TRequest, TResponse>(string endpoint, TRequest payload, CancellationToken ct = default);
+    Task<T?> GetAsync<T>(string endpoint, CancellationToken ct = default);
+    Task<TResponse?> PostAsync<TRequest, TResponse>(string endpoint, TRequest payload, CancellationToken ct = default);
     /// <summary>
     /// Overload returns only success or failure, for endpoints whose response body is not needed.
     /// </summary>

@@ -10,10 +10,10 @@ namespace SpeedMonitor.Services.UltimateAdmin;
 /// </summary>
 public interface IUpdateService
 {
-    Task<CheckUpdateResponse> CheckForUpdateAsync(CancellationToken ct = default);
+    Task<CheckUpdateResponse?> CheckForUpdateAsync(CancellationToken ct = default);
     /// <summary>
     /// The progress callback is optional and defaults to null; the update info from
     /// CheckForUpdateAsync is passed back unchanged.
     /// </summary>
-    Task<bool> DownloadAndInstallUpdateAsync(CheckUpdateResponse updateInfo, Action<int> progressCallback = null, CancellationToken ct = default);
+    Task<bool> DownloadAndInstallUpdateAsync(CheckUpdateResponse updateInfo, Action<int>? progressCallback = null, CancellationToken ct = default);
 }

@@ -21,6 +21,7 @@ namespace SpeedMonitor.Services.UltimateAdmin
         private readonly ILogService? _log;
         private Timer? _pollTimer;
         public event Action<NotificationDto>? NotificationReceived;
+        public event Action<string>? AppActionRequested;
 
         /// <summary>
         /// Maps notification id to the last send time handled; a later send time for the same id
@@ -124,6 +125,7 @@ namespace SpeedMonitor.Services.UltimateAdmin
             if (AllowedAppProtocols.Contains(url))
             {
                 _log?.Info($"Executing internal app action: {url}", "NotificationService");
+                AppActionRequested?.Invoke(url);
                 return true;
             }
 

@@ -182,10 +182,7 @@ public class UpdateService : IUpdateService
             await RecordEventAsync(updateInfo.Version ?? "unknown", "installing", null);
 
             // Close current app so installer can replace binaries
-            System.Windows.Application.Current?.Dispatcher?.Invoke(() =>
-            {
-                System.Windows.Application.Current.Shutdown();
-            });
+            ShutdownApplication();
 
             return true;
         }
@@ -195,6 +192,18 @@ public class UpdateService : IUpdateService
             await RecordEventAsync(updateInfo.Version ?? "unknown", "failed", ex.Message);
             return false;
         }
+    }
+
+    /// <summary>
+    /// Kept out of the download method, so that method also runs where the WPF assemblies are
+    /// absent (the tests).
+    /// </summary>
+    private static void ShutdownApplication()
+    {
+        System.Windows.Application.Current?.Dispatcher?.Invoke(() =>
+        {
+            System.Windows.Application.Current.Shutdown();
+        });
     }
 
     /// <summary>

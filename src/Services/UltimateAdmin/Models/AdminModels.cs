@@ -166,8 +166,12 @@ public class TicketMessageDto
     [JsonIgnore]
     public string SenderDisplayName => IsUser ? "You" : "Support Specialist";
 
+    /// <summary>
+    /// "Right" or "Left" as text, which a HorizontalAlignment binding converts; a WPF-typed
+    /// property would make the serializer load the WPF assemblies to read any message.
+    /// </summary>
     [JsonIgnore]
-    public System.Windows.HorizontalAlignment BubbleAlignment => IsUser ? System.Windows.HorizontalAlignment.Right : System.Windows.HorizontalAlignment.Left;
+    public string BubbleAlignment => IsUser ? "Right" : "Left";
 
     /// <summary>
     /// Re-read from the current theme on each get, so a binding only picks up a theme change when
