@@ -230,6 +230,10 @@ public partial class App : Application
                 }
             }
 
+            // The theme tokens that the windows look up exist only once a theme is applied, and
+            // the controller opens the widget (and maybe the wizard) before the main window.
+            ThemeManager.ApplyTheme(ThemeManager.GetSavedTheme());
+
             // The repository passed here may still be initialising on the background task.
             _mainController = new SpeedMonitorController(networkSvc, appUsageSvc, historyRepo, log);
 

@@ -64,6 +64,8 @@ namespace SpeedMonitor.Controllers
                 _appUsageService.ResetSession();
             };
             _mainWindow.RequestRefreshAdapters += RefreshAdapters;
+            // Closing the dashboard only hides it, so the tray follows its visibility.
+            _mainWindow.IsVisibleChanged += (s, e) => _trayController.SetDashboardVisibleState(_mainWindow.IsVisible);
             _mainWindow.RequestMinimizeToCompactCircle += ShowCompactCircle;
             _mainWindow.RequestSaveSettings += OnSettingsSaved;
             _mainWindow.PreviewOpacityChanged += OnPreviewOpacityChanged;
@@ -164,7 +166,7 @@ namespace SpeedMonitor.Controllers
                     return;
                 }
                 OpenMainWindowKeepWidget();
-                _mainWindow?.NavigateToSettings(readOnly: true);
+                _mainWindow?.NavigateToSettings(selectWidgetTab: true);
             };
             _compactWidget.RequestExit += ExitApplication;
             _compactWidget.RequestToggleAlwaysOnTop += OnToggleAlwaysOnTop;
@@ -272,10 +274,15 @@ namespace SpeedMonitor.Controllers
                 Helpers.RegistryManager.Set("ForceSetupWizard", 0);
             }
 
-            // 7. Show appearance setup on first run or if forced
-            if (!settings.HasCompletedInitialSetup || (forceSetup && pendingForceSetup))
+            // 7. Show appearance setup on first run or if forced (command line or registry flag)
+            if (!settings.HasCompletedInitialSetup || forceSetup)
             {
                 OpenStartupWizard();
+                _trayController.SetDashboardVisibleState(false);
+            }
+            else if (startMinimized)
+            {
+                // A silent start (start with Windows) leaves only the tray and the widget.
                 _trayController.SetDashboardVisibleState(false);
             }
             else
@@ -343,6 +350,8 @@ namespace SpeedMonitor.Controllers
                         // first notification can already report its interaction.
                         _notificationService = notifService;
                         notifService.NotificationReceived += OnNotificationReceived;
+                        notifService.AppActionRequested += (url) =>
+                            System.Windows.Application.Current.Dispatcher.InvokeAsync(() => OnAppActionRequested(url));
                         notifService.StartPolling();
                     }
 
@@ -561,6 +570,36 @@ namespace SpeedMonitor.Controllers
                     }
                 });
             });
+        }
+
+        /// <summary>
+        /// Answers the app:// links of notification actions: app://update runs the update check,
+        /// download and install; the others open their page.
+        /// </summary>
+        private void OnAppActionRequested(string url)
+        {
+            if (url == "app://update")
+            {
+                _ = RunUpdateAsync();
+                return;
+            }
+
+            RestoreMainWindow();
+            if (url == "app://support") _mainWindow?.NavigateToSupport();
+            else if (url == "app://settings") _mainWindow?.NavigateToSettings();
+            else if (url == "app://dashboard") _mainWindow?.NavigateToDashboard();
+        }
+
+        private async System.Threading.Tasks.Task RunUpdateAsync()
+        {
+            var updateService = App.Services.GetService<IUpdateService>();
+            if (updateService == null) return;
+
+            var info = await updateService.CheckForUpdateAsync();
+            if (info != null && info.UpdateAvailable)
+                await updateService.DownloadAndInstallUpdateAsync(info);
+            else
+                _log.Info("Update requested, but no newer version is available.", "SpeedMonitorController");
         }
 
         private ToastAlertWindow? _activeToastWindow;
@@ -938,6 +977,7 @@ namespace SpeedMonitor.Controllers
                     _compactWidget.SetAlwaysOnTop(alwaysOnTop);
                     break;
             }
+            _trayController.SetFloatingWidgetVisibleState(_compactWidget.IsVisible);
         }
 
         /// <summary>
