@@ -47,13 +47,15 @@ namespace SpeedMonitor.Models
         /// Needs an exact, case-sensitive match; any other value, including an empty one, is shown
         /// unchanged.
         /// </summary>
-        public string ProtocolDisplay => RadioType switch
+        public string ProtocolDisplay => DescribeProtocol(RadioType);
+
+        public static string DescribeProtocol(string radioType) => radioType switch
         {
             "802.11be" => "Wi-Fi 7 (802.11be)",
             "802.11ax" => "Wi-Fi 6 (802.11ax)",
             "802.11ac" => "Wi-Fi 5 (802.11ac)",
             "802.11n" => "Wi-Fi 4 (802.11n)",
-            _ => RadioType
+            _ => radioType
         };
         /// <summary>
         /// The first figure is transmit and the second is receive; "0.#" shows 866.7 as is and

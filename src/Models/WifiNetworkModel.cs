@@ -26,13 +26,6 @@ namespace SpeedMonitor.Models
                                  || !Encryption.Equals("None", StringComparison.OrdinalIgnoreCase);
         public string FormattedSignal => $"{SignalPercent}%";
         public string BandAndChannel => string.IsNullOrEmpty(Band) ? $"Channel {Channel}" : $"{Band} (Channel {Channel})";
-        public string ProtocolDisplay => RadioType switch
-        {
-            "802.11be" => "Wi-Fi 7 (802.11be)",
-            "802.11ax" => "Wi-Fi 6 (802.11ax)",
-            "802.11ac" => "Wi-Fi 5 (802.11ac)",
-            "802.11n" => "Wi-Fi 4 (802.11n)",
-            _ => RadioType
-        };
+        public string ProtocolDisplay => ActiveWifiDetailsModel.DescribeProtocol(RadioType);
     }
 }
