@@ -1,24 +1,21 @@
 using System;
 using System.Diagnostics;
-using SpeedMonitor.Helpers;
 
 namespace SpeedMonitor.Constants;
 
 /// <summary>
 /// Backend addresses and routes. The base address comes from the SPEEDMONITOR_API_BASE environment
-/// variable, else the "ApiBaseUrl" setting, else the local stand-in server on loopback.
+/// variable, else the local stand-in server on loopback.
 /// </summary>
 public static class ApiRoutes
 {
     public const string ApiBaseEnvironmentVariable = "SPEEDMONITOR_API_BASE";
-    public const string ApiBaseSetting = "ApiBaseUrl";
     private const string DefaultBaseUrl = "http://127.0.0.1:5080";
 
     /// <summary>The host root without "/api/v1" and without a trailing slash.</summary>
     public static string GetActiveBaseUrl()
     {
         string? configured = Environment.GetEnvironmentVariable(ApiBaseEnvironmentVariable);
-        if (string.IsNullOrWhiteSpace(configured)) configured = RegistryManager.GetString(ApiBaseSetting);
         return string.IsNullOrWhiteSpace(configured) ? DefaultBaseUrl : configured.Trim().TrimEnd('/');
     }
 
