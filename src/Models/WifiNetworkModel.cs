@@ -25,6 +25,7 @@ namespace SpeedMonitor.Models
         public bool IsSecured => !Authentication.Equals("Open", StringComparison.OrdinalIgnoreCase)
                                  || !Encryption.Equals("None", StringComparison.OrdinalIgnoreCase);
         public string FormattedSignal => $"{SignalPercent}%";
+        public string StatusDisplay => IsConnected ? "Connected" : "Available";
         public string BandAndChannel => string.IsNullOrEmpty(Band) ? $"Channel {Channel}" : $"{Band} (Channel {Channel})";
         public string ProtocolDisplay => ActiveWifiDetailsModel.DescribeProtocol(RadioType);
     }
