@@ -80,7 +80,7 @@ namespace SpeedMonitor.Controllers
             };
             _mainWindow.RequestChangeWidgetVariant += (idx) =>
             {
-                _compactWidget.SetWidgetVariant(idx);
+                _compactWidget.SelectWidgetVariant(idx);
                 var s = _settingsController.Settings;
                 s.SelectedWidgetIndex = idx;
                 _settingsController.SaveSettings(s);
@@ -901,6 +901,8 @@ namespace SpeedMonitor.Controllers
 
                     updatedSettings.HasCompletedInitialSetup = true;
                     _settingsController.SaveSettings(updatedSettings);
+                    _networkService.Configure(updatedSettings.SelectedAdapterId, updatedSettings.RefreshIntervalMs, updatedSettings.SpeedDisplayUnit);
+                    System.Threading.Tasks.Task.Run(_settingsController.ApplyStartupRegistry);
                     _compactWidget.SetWidgetVariant(updatedSettings.SelectedWidgetIndex);
                     _compactWidget.SetLockPosition(updatedSettings.LockPosition);
                     _compactWidget.SetAlwaysOnTop(updatedSettings.AlwaysOnTop);
@@ -945,7 +947,9 @@ namespace SpeedMonitor.Controllers
             // The network service is reconfigured after saving, so a new adapter or interval takes
             // effect without a restart.
             _networkService.Configure(updated.SelectedAdapterId, updated.RefreshIntervalMs, updated.SpeedDisplayUnit);
+            System.Threading.Tasks.Task.Run(_settingsController.ApplyStartupRegistry);
 
+            _compactWidget.SetLockPosition(updated.LockPosition);
             _compactWidget.SetAlwaysOnTop(updated.AlwaysOnTop);
             _compactWidget.SetWidgetOpacity(updated.WindowOpacity);
             ApplyWidgetVisibilitySettings(updated);
@@ -953,7 +957,7 @@ namespace SpeedMonitor.Controllers
 
             if (_mainWindow != null)
             {
-                _mainWindow.LoadSettings(updated, _cachedAdapters);
+                _mainWindow.LoadSettings(_settingsController.Settings, _cachedAdapters);
             }
         }
 

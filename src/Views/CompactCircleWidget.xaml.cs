@@ -36,6 +36,7 @@ namespace SpeedMonitor.Views
         private bool _alwaysOnTop;
         private bool _desktopPinned;
         private bool _monitorHeld;
+        private int _variantIndex;
 
         public CompactCircleWidget()
         {
@@ -63,11 +64,29 @@ namespace SpeedMonitor.Views
             widget.DataContext = NetworkMonitorService.Instance.Data;
             WidgetHost.LayoutTransform = Transform.Identity;
             WidgetHost.Content = widget;
+            _variantIndex = item.Index;
 
             foreach (MenuItem styleItem in MenuStyle.Items)
                 styleItem.IsChecked = (int)styleItem.Tag == item.Index;
 
             FitToContent();
+        }
+
+        /// <summary>
+        /// A style picked from the dashboard. Asked for the style it already shows, the widget moves
+        /// to the centre of the primary work area instead and reports the position as a drag does.
+        /// </summary>
+        public void SelectWidgetVariant(int index)
+        {
+            if (WidgetCatalog.GetByIndex(index).Index != _variantIndex)
+            {
+                SetWidgetVariant(index);
+                return;
+            }
+            Rect work = SystemParameters.WorkArea;
+            Left = work.Left + (work.Width - Width) / 2;
+            Top = work.Top + (work.Height - Height) / 2;
+            PositionChanged?.Invoke(Left, Top);
         }
 
         public void SetLockPosition(bool locked)

@@ -163,7 +163,7 @@ public partial class MainWindow : Window, IMainWindowHost, IDisposable
     public void LoadSettings(AppSettingsModel settings, List<NetworkAdapterModel> adapters)
     {
         CurrentSettings = settings;
-        CurrentAdapters = adapters;
+        SetAdapters(adapters);
         _settingsPage.LoadSettings(settings, adapters);
     }
 
