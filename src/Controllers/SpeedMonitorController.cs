@@ -710,6 +710,12 @@ namespace SpeedMonitor.Controllers
                 // an action URL, it runs without restoring the dashboard.
                 toast.Activated += (s, args) =>
                 {
+                    // The Dismiss button activates the toast too; its arguments tell it apart.
+                    if (args is Windows.UI.Notifications.ToastActivatedEventArgs { Arguments: "action=dismiss" })
+                    {
+                        _notificationService?.InteractAsync(notif.Id, "dismissed");
+                        return;
+                    }
                     _ = System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                     {
                         _notificationService?.InteractAsync(notif.Id, "clicked");

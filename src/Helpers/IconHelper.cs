@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -20,9 +19,6 @@ public static class IconHelper
     /// icon.
     /// </summary>
     private static readonly ConcurrentDictionary<string, ImageSource> Cache = new(StringComparer.OrdinalIgnoreCase);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool DestroyIcon(IntPtr hIcon);
 
     public static ImageSource? GetAppIcon(string? filePath, string? processName = null)
     {
@@ -140,20 +136,12 @@ public static class IconHelper
                 using var icon = System.Drawing.Icon.ExtractAssociatedIcon(resolvedPath);
                 if (icon != null)
                 {
-                    // The handle is read from the Icon before disposal; the WPF bitmap copies its
-                    // pixels, so the handle can be destroyed in finally.
-                    IntPtr handle = icon.Handle;
-                    try
-                    {
-                        var bitmapSource = Imaging.CreateBitmapSourceFromHIcon(handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-                        // Freezing lets the cached bitmap be used off the thread that created it.
-                        bitmapSource.Freeze();
-                        return bitmapSource;
-                    }
-                    finally
-                    {
-                        DestroyIcon(handle);
-                    }
+                    // The WPF bitmap copies the icon's pixels; the Icon owns its handle and
+                    // destroys it when disposed.
+                    var bitmapSource = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    // Freezing lets the cached bitmap be used off the thread that created it.
+                    bitmapSource.Freeze();
+                    return bitmapSource;
                 }
             }
         }

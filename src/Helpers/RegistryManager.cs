@@ -170,8 +170,8 @@ public static class RegistryManager
     }
 
     /// <summary>
-    /// Only the first key is cleared; Get can still find the value in the legacy or machine-wide
-    /// keys, so Exists may stay true after Delete.
+    /// Clears the value from all three keys that Set writes, each tried on its own, so Get no
+    /// longer finds an older copy.
     /// </summary>
     public static void Delete(string key)
     {
@@ -179,6 +179,25 @@ public static class RegistryManager
         {
             string safeName = "SOFTWARE\\SpeedMonitor";
             using (var subKey = Registry.CurrentUser.OpenSubKey(safeName, true))
+            {
+                subKey?.DeleteValue(key, false);
+            }
+        }
+        catch { /* Silent deletion boundaries */ }
+
+        try
+        {
+            using (var subKey = Registry.CurrentUser.OpenSubKey("Software\\Internet_Speed_Monito\\Protection", true))
+            {
+                subKey?.DeleteValue(key, false);
+            }
+        }
+        catch { /* Silent deletion boundaries */ }
+
+        try
+        {
+            // Without administrator rights the machine-wide copy stays, as it does for Set.
+            using (var subKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\SpeedMonitor", true))
             {
                 subKey?.DeleteValue(key, false);
             }

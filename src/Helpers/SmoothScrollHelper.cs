@@ -75,17 +75,30 @@ public static class SmoothScrollHelper
             {
                 AttachToDataGrid(dg);
             }
+            else if (FindVisualChild<ScrollViewer>(dg) is { } inner)
+            {
+                DetachFromScrollViewer(inner);
+            }
         }
         else if (d is FrameworkElement fe)
         {
             // Other elements get their inner ScrollViewer only after loading, when the template
             // has built the visual tree; the property is read again then since it may have been
-            // turned off meanwhile.
-            fe.Loaded += (s, ev) =>
-            {
-                if (FindVisualChild<ScrollViewer>(fe) is { } container && (bool)fe.GetValue(IsSmoothScrollEnabledProperty))
-                    AttachToScrollViewer(container);
-            };
+            // turned off meanwhile. An element already loaded is applied at once.
+            fe.Loaded -= Element_Loaded;
+            fe.Loaded += Element_Loaded;
+            if (fe.IsLoaded) Element_Loaded(fe, new RoutedEventArgs());
+        }
+    }
+
+    private static void Element_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement fe && FindVisualChild<ScrollViewer>(fe) is { } container)
+        {
+            if ((bool)fe.GetValue(IsSmoothScrollEnabledProperty))
+                AttachToScrollViewer(container);
+            else
+                DetachFromScrollViewer(container);
         }
     }
 
@@ -109,7 +122,7 @@ public static class SmoothScrollHelper
         {
             dg.Loaded += (s, e) =>
             {
-                if (FindVisualChild<ScrollViewer>(dg) is { } sv)
+                if (FindVisualChild<ScrollViewer>(dg) is { } sv && GetIsSmoothScrollEnabled(dg))
                     AttachToScrollViewer(sv);
             };
         }
@@ -166,11 +179,16 @@ public static class SmoothScrollHelper
         _allStates.Remove(sv);
     }
 
+    /// <summary>
+    /// An unloaded scroller keeps its handlers, so it scrolls smoothly again when it is loaded
+    /// back (a tab switch); only its animation and state are dropped.
+    /// </summary>
     private static void ScrollViewer_Unloaded(object sender, RoutedEventArgs e)
     {
         if (sender is ScrollViewer sv)
         {
-            DetachFromScrollViewer(sv);
+            CancelAnimations(sv);
+            _allStates.Remove(sv);
         }
     }
 
@@ -464,6 +482,8 @@ public static class SmoothScrollHelper
             case Key.Home:
             case Key.Up:
             case Key.Down:
+            case Key.Left:
+            case Key.Right:
                 // Keyboard navigation takes over from any running wheel animation.
                 CancelAnimations(sv);
                 break;

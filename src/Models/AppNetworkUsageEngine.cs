@@ -115,8 +115,10 @@ public class AppNetworkUsageEngine
             double appDlRate = dlRateBps * ratio;
             double appUlRate = ulRateBps * ratio;
 
-            // Update active live process map
-            _appConnections[appKey] = socketCount;
+            // Update active live process map. Rates were cleared above, so a key that already
+            // has one this sample is another process of the same app, and its share is added.
+            bool sameAppSeen = _currentDlRates.ContainsKey(appKey);
+            _appConnections[appKey] = socketCount + (sameAppSeen ? _appConnections.GetValueOrDefault(appKey) : 0);
             // An empty path, for example when MainModule access is denied, leaves the last known
             // path in place instead of erasing it.
             if (!string.IsNullOrEmpty(exePath))
@@ -126,8 +128,8 @@ public class AppNetworkUsageEngine
             // The entries for connections, PID and rate stay keyed by name after the process
             // exits. Only the rates are cleared on the next sample.
             _appLastPids[appKey] = pid;
-            _currentDlRates[appKey] = appDlRate;
-            _currentUlRates[appKey] = appUlRate;
+            _currentDlRates.AddOrUpdate(appKey, appDlRate, (_, old) => old + appDlRate);
+            _currentUlRates.AddOrUpdate(appKey, appUlRate, (_, old) => old + appUlRate);
 
             // Atomically accumulate usage
             _sessionUsage.AddOrUpdate(
@@ -1095,11 +1097,12 @@ public class AppNetworkUsageEngine
         if (string.IsNullOrWhiteSpace(devicePath)) return string.Empty;
         InitializeDriveMapping();
 
-        // First prefix match wins, with no boundary check. "\Device\HarddiskVolume1" would also
-        // match a path on "\Device\HarddiskVolume10" if it comes first.
+        // The prefix must end at a path separator, so "\Device\HarddiskVolume1" does not match a
+        // path on "\Device\HarddiskVolume10".
         foreach (var kvp in _deviceToDriveMap)
         {
-            if (devicePath.StartsWith(kvp.Key, StringComparison.OrdinalIgnoreCase))
+            if (devicePath.StartsWith(kvp.Key, StringComparison.OrdinalIgnoreCase) &&
+                (devicePath.Length == kvp.Key.Length || devicePath[kvp.Key.Length] == '\\'))
             {
                 return kvp.Value + devicePath.Substring(kvp.Key.Length);
             }

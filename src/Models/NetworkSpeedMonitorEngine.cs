@@ -285,14 +285,18 @@ public class NetworkSpeedMonitorEngine : IDisposable
                             }
                         }
 
-                        // The baseline is stored per adapter id, so switching adapters and back
-                        // uses that adapter's own older sample.
+                        // Only the adapter sampled on this tick keeps a baseline, so after a
+                        // switch to another adapter and back the first delta does not span the
+                        // whole gap.
+                        _adapterSamples.Clear();
                         _adapterSamples[targetNic.Id] = (currentRx, currentTx);
                     }
                     catch { /* Handle loopback or permission read errors */ }
                 }
                 else
                 {
+                    // Nothing was sampled on this tick, so no older baseline may be used later.
+                    _adapterSamples.Clear();
                     if (targetNic != null)
                     {
                         adapterName = targetNic.Name;

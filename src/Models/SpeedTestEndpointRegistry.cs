@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace SpeedMonitor.Models
 {
@@ -171,9 +172,9 @@ namespace SpeedMonitor.Models
                 return ChinaMainland;
             if (normalized.Contains("europe") || normalized.Contains("frankfurt") || normalized.Contains("london"))
                 return Europe;
-            // "us" matches as a bare substring, so any unmatched key containing those two letters
-            // resolves to NorthAmerica. For example, "russia" and "australia" both land here.
-            if (normalized.Contains("america") || normalized.Contains("us") || normalized.Contains("new york"))
+            // "us" and "usa" match only as whole words, so "russia" and "australia" do not land
+            // here.
+            if (normalized.Contains("america") || Regex.IsMatch(normalized, @"\busa?\b") || normalized.Contains("new york"))
                 return NorthAmerica;
 
             // Unknown keys never throw. They fall back to the anycast endpoint, the same result as

@@ -20,6 +20,11 @@ namespace SpeedMonitor.Models
         private readonly SystemUsageSampler _usage = new();
         private PeriodicTimer? _timer;
         private SystemMetricsModel _last = new();
+        /// <summary>
+        /// User processor time and wall time per PID from the previous process list, from which
+        /// each process's CPU percent is the delta.
+        /// </summary>
+        private Dictionary<int, (double UserMs, DateTime At)> _cpuSamples = new();
 
         /// <summary>
         /// Raised every refreshMs on a pool thread once Start has been called.
@@ -130,6 +135,8 @@ namespace SpeedMonitor.Models
         public List<ProcessItemModel> GetProcessList()
         {
             var processList = new List<ProcessItemModel>();
+            var previousCpu = _cpuSamples;
+            var currentCpu = new Dictionary<int, (double UserMs, DateTime At)>();
 
             try
             {
@@ -147,6 +154,12 @@ namespace SpeedMonitor.Models
                         int threads = p.Threads.Count;
 
                         double userTime = p.UserProcessorTime.TotalMilliseconds;
+                        var now = DateTime.UtcNow;
+                        currentCpu[p.Id] = (userTime, now);
+                        // The share of all cores used since the previous list; 0 on the first one.
+                        double cpuPercent = previousCpu.TryGetValue(p.Id, out var prev) && now > prev.At
+                            ? (userTime - prev.UserMs) / (now - prev.At).TotalMilliseconds / Environment.ProcessorCount * 100.0
+                            : 0;
 
                         string path = "";
                         // MainModule can throw for processes this user may not inspect. The path
@@ -165,7 +178,7 @@ namespace SpeedMonitor.Models
                             Id = p.Id,
                             Name = name,
                             MemoryMb = memMb,
-                            CpuPercent = 0, // Computed delta or proxy below
+                            CpuPercent = cpuPercent, // Clamped and rounded below
                             ThreadCount = threads,
                             Status = "Running",
                             FilePath = path,
@@ -173,17 +186,20 @@ namespace SpeedMonitor.Models
                             IsGroup = false,
                             IsChild = false
                         });
-
-                        p.Dispose();
                     }
                     catch
                     {
                     }
+                    finally
+                    {
+                        p.Dispose();
+                    }
                 }
+                _cpuSamples = currentCpu;
 
                 foreach (var item in processList)
                 {
-                    item.CpuPercent = Math.Round(Math.Max(0, Math.Min(100, item.MemoryMb * 0.005 + 0.1)), 1);
+                    item.CpuPercent = Math.Round(Math.Max(0, Math.Min(100, item.CpuPercent)), 1);
                     // Icons are loaded here, on the calling thread. GetCachedIcon freezes each
                     // bitmap so it can be used by the UI thread.
                     item.AppIcon = GetCachedIcon(item.FilePath);
@@ -259,7 +275,7 @@ namespace SpeedMonitor.Models
             errorMessage = "";
             try
             {
-                Process p = Process.GetProcessById(pid);
+                using Process p = Process.GetProcessById(pid);
                 if (p.HasExited)
                 {
                     errorMessage = "Process already exited.";

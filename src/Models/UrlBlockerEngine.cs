@@ -19,6 +19,11 @@ public class UrlBlockerEngine
     private static readonly string StoragePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalvorixSpeedMonitor", "blocked_urls.json");
     private const string MarkerStart = "# --- TALVORIX SPEED MONITOR BLOCKLIST START ---";
     private const string MarkerEnd = "# --- TALVORIX SPEED MONITOR BLOCKLIST END ---";
+    /// <summary>
+    /// The characters a host name in the hosts file may hold, the same set SyncFromHostsFile
+    /// reads back; anything else, such as white space or a line break, would add other mappings.
+    /// </summary>
+    private const string DomainPattern = @"^[a-zA-Z0-9.\-_]+\z";
 
     private readonly List<BlockedUrlModel> _items = new();
     private readonly SemaphoreSlim _hostsLock = new(1, 1);
@@ -156,9 +161,9 @@ public class UrlBlockerEngine
     public async Task<BlockerOperationResult> BlockDomainAsync(string inputUrl, string category)
     {
         string cleanDomain = SanitizeDomain(inputUrl);
-        // A domain must be at least 3 characters long and contain a dot. Sync uses a stricter
-        // limit of 4.
-        if (string.IsNullOrWhiteSpace(cleanDomain) || cleanDomain.Length < 3 || !cleanDomain.Contains('.'))
+        // A domain must be at least 3 characters long, contain a dot and hold only host-name
+        // characters. Sync uses a stricter length limit of 4.
+        if (string.IsNullOrWhiteSpace(cleanDomain) || cleanDomain.Length < 3 || !cleanDomain.Contains('.') || !Regex.IsMatch(cleanDomain, DomainPattern))
             return Fail("Invalid domain or URL. Example: facebook.com or https://tiktok.com");
 
         if (!IsRunningAsAdmin())
@@ -405,8 +410,9 @@ public class UrlBlockerEngine
             lock (_items)
             {
                 // This snapshot is taken under the lock so the file can be built and written
-                // without holding _items.
-                activeToBlock = _items.Where(i => i.IsBlocked).ToList();
+                // without holding _items. A stored domain that is not a plain host name is never
+                // written.
+                activeToBlock = _items.Where(i => i.IsBlocked && Regex.IsMatch(i.Domain, DomainPattern)).ToList();
             }
 
             string finalContent;

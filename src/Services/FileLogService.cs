@@ -30,6 +30,11 @@ namespace SpeedMonitor.Services
         private readonly string _logFileBaseName;
         private readonly BlockingCollection<string> _queue;
         private readonly Thread _writerThread;
+        /// <summary>
+        /// Held while the writer is used, so a Flush from a caller never touches it at the same
+        /// time as the background thread.
+        /// </summary>
+        private readonly object _writerLock = new();
 
         private StreamWriter? _writer;
         private string _currentLogPath;
@@ -97,7 +102,10 @@ namespace SpeedMonitor.Services
             var deadline = DateTime.UtcNow.AddSeconds(3);
             while (_queue.Count > 0 && DateTime.UtcNow < deadline)
                 Thread.Sleep(20);
-            try { _writer?.Flush(); } catch { }
+            lock (_writerLock)
+            {
+                try { _writer?.Flush(); } catch { }
+            }
         }
 
         private void Enqueue(LogLevel level, string message, Exception? ex, string? source)
@@ -170,8 +178,11 @@ namespace SpeedMonitor.Services
             // already queued entries.
             foreach (var entry in _queue.GetConsumingEnumerable())
             {
-                try { WriteEntry(entry); }
-                catch { }
+                lock (_writerLock)
+                {
+                    try { WriteEntry(entry); }
+                    catch { }
+                }
             }
             try { _writer?.Flush(); } catch { }
         }
@@ -216,7 +227,12 @@ namespace SpeedMonitor.Services
                 // next rotation attempt.
                 OpenWriter();
             }
-            catch { }
+            catch
+            {
+                // A failed rename keeps writing to the current file; the next entry tries the
+                // rotation again.
+                if (_writer == null) OpenWriter();
+            }
         }
 
         private void PruneOldArchives()

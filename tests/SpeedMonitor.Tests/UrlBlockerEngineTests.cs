@@ -9,6 +9,7 @@ public class UrlBlockerEngineTests
     [InlineData("")]
     [InlineData("localhost")]
     [InlineData("https://ab/path")]
+    [InlineData("ads.example\r\n127.0.0.1 bank.example")]
     public async Task BlockDomain_RefusesAnInvalidDomain(string input)
     {
         var result = await new UrlBlockerEngine().BlockDomainAsync(input, "Custom");

@@ -82,17 +82,22 @@ namespace SpeedMonitor.Services.UltimateAdmin
                     // CreatedAt is used when the notification has never been marked as sent.
                     var lastSent = notif.SentAt ?? notif.CreatedAt;
 
-                    // Skips when the send time is the same as or earlier than the one recorded,
-                    // e.g. recorded 10:00 and received 10:00 is skipped, received 10:05 is shown.
-                    if (_seenNotificationDates.TryGetValue(notif.Id, out var lastSeenDate) && lastSent <= lastSeenDate)
+                    // Overlapping polls check and record under one lock, so each send time is
+                    // raised once.
+                    lock (_seenNotificationDates)
                     {
-                        _log?.Info($"[NotificationService] Notification '{notif.Title}' ({notif.Id}) already processed at {lastSeenDate:yyyy-MM-dd HH:mm:ss}. Skipping.", "NotificationService");
-                        continue;
-                    }
+                        // Skips when the send time is the same as or earlier than the one recorded,
+                        // e.g. recorded 10:00 and received 10:00 is skipped, received 10:05 is shown.
+                        if (_seenNotificationDates.TryGetValue(notif.Id, out var lastSeenDate) && lastSent <= lastSeenDate)
+                        {
+                            _log?.Info($"[NotificationService] Notification '{notif.Title}' ({notif.Id}) already processed at {lastSeenDate:yyyy-MM-dd HH:mm:ss}. Skipping.", "NotificationService");
+                            continue;
+                        }
 
-                    // Update or register the notification with latest timestamp
-                    _seenNotificationDates[notif.Id] = lastSent;
-                    SaveSeenNotifications();
+                        // Update or register the notification with latest timestamp
+                        _seenNotificationDates[notif.Id] = lastSent;
+                        SaveSeenNotifications();
+                    }
 
                     _log?.Info($"[NotificationService] Broadcasting notification to UI/OS: '{notif.Title}' (ID: {notif.Id}, Sent: {lastSent:yyyy-MM-dd HH:mm:ss})", "NotificationService");
                     // Fire and forget: the delivered event is not awaited and InteractAsync
@@ -162,7 +167,7 @@ namespace SpeedMonitor.Services.UltimateAdmin
         {
             StopPolling();
             // Polls after 2 seconds and then every 30 seconds; ticks can overlap if a poll takes
-            // longer than the interval, and the seen dictionary is not locked.
+            // longer than the interval, so the seen dictionary is locked.
             _pollTimer = new Timer(async _ => await CheckNotificationsAsync(), null, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(30));
             _log?.Info("Notification polling scheduled (30s interval, 2s initial).", "NotificationService");
         }
@@ -175,7 +180,7 @@ namespace SpeedMonitor.Services.UltimateAdmin
 
         public void ClearSeenCache()
         {
-            _seenNotificationDates.Clear();
+            lock (_seenNotificationDates) _seenNotificationDates.Clear();
             // The old key is removed as well as the timestamped one so no earlier format survives
             // the reset.
             SecureStorage.Remove("SeenNotifications");

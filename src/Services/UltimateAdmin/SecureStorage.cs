@@ -29,9 +29,9 @@ namespace SpeedMonitor.Services.UltimateAdmin
                     // call.
                     if (!Directory.Exists(FolderPath)) Directory.CreateDirectory(FolderPath);
 
-                    // If the existing file cannot be read or decrypted, LoadAll returns empty and
-                    // this save overwrites it, losing every other key.
-                    var store = LoadAll();
+                    // If the existing file cannot be read right now, LoadAll throws and the save
+                    // is given up, so the other keys in it are not overwritten.
+                    var store = LoadAll(forWrite: true);
                     store[key] = value;
 
                     var json = JsonSerializer.Serialize(store);
@@ -84,9 +84,10 @@ namespace SpeedMonitor.Services.UltimateAdmin
 
         /// <summary>
         /// Returns an empty dictionary for a missing file, a file from another user, or corrupt
-        /// JSON; it never throws.
+        /// JSON. It throws only for a write (forWrite) when the file exists but cannot be read
+        /// right now, for example a sharing violation.
         /// </summary>
-        private static Dictionary<string, string> LoadAll()
+        private static Dictionary<string, string> LoadAll(bool forWrite = false)
         {
             try
             {
@@ -97,7 +98,7 @@ namespace SpeedMonitor.Services.UltimateAdmin
                 var json = Encoding.UTF8.GetString(rawBytes);
               return JsonSerializer.Deserialize<Dictionary<string, string>>(json) ?? new Dictionary<string, string>();
             }
-            catch
+            catch (Exception ex) when (!forWrite || ex is not (IOException or UnauthorizedAccessException))
             {
                 return new Dictionary<string, string>();
             }

@@ -84,7 +84,8 @@ namespace SpeedMonitor.Widgets.Services
             _lastNicSamples.Clear();
             _usage.ResetCpuBaseline();
             _tick = 0;
-            _lastSample = DateTime.UtcNow;
+            // One interval back, so the immediate sample below is not skipped as too close.
+            _lastSample = DateTime.UtcNow - _timer.Interval;
             RefreshNics();
             _ = RefreshTodayFromOsAsync(); // Baseline today usage immediately on source start
             Tick(); // One immediate sample so the card isn't stuck at zero for up to a second
