@@ -148,15 +148,17 @@ namespace SpeedMonitor.Views
         private void BtnResetDefaults_Click(object sender, RoutedEventArgs e)
         {
             var defaults = new AppSettingsModel();
+            var saved = _currentSettings;
             // The "AUTO" entry is removed first because LoadSettings adds it again.
             LoadSettings(defaults, _adapters.Where(a => a.Id != "AUTO").ToList());
+            // Only the controls show the defaults; the saved settings stay for Cancel and Save.
+            _currentSettings = saved;
         }
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
         {
-            // Cancel reverts the live theme and opacity previews to the settings loaded last.
-            // After Reset Defaults these are the defaults, because LoadSettings replaces
-            // _currentSettings.
+            // Cancel reverts the live theme and opacity previews to the saved settings, also after
+            // Reset Defaults, which keeps _currentSettings.
             ThemeManager.ApplyTheme(_currentSettings.Theme);
             PreviewOpacityChanged?.Invoke(_currentSettings.WindowOpacity);
             Close();

@@ -95,9 +95,12 @@ namespace SpeedMonitor.Views {
             // Theme brushes are read once in UpdateVariantSelectionUI and assigned directly, not
             // as dynamic resources, so they have to be reapplied when the theme changes.
             // InvokeAsync marshals the call to the UI thread.
-            ThemeManager.ThemeChanged += isDark => {
+            // The static event would keep a closed window alive, so the handler is removed on Closed.
+            Action<bool> onThemeChanged = isDark => {
                 Dispatcher.InvokeAsync(() => UpdateVariantSelectionUI(_selectedVariantIndex));
             };
+            ThemeManager.ThemeChanged += onThemeChanged;
+            Closed += (s, e) => ThemeManager.ThemeChanged -= onThemeChanged;
         }
         
         private void SyncHeaderTheme() {
@@ -281,7 +284,9 @@ namespace SpeedMonitor.Views {
                 // Truncates rather than rounds, so a value of 0.349 displays as "34%".
                 TxtOpacityPercent.Text = $"{(int)(e.NewValue * 100)}%";
             }
-            if (_settings != null) {
+            // Before the window has loaded, changes come from LoadSettingsToForm filling the form;
+            // copying the half-filled form back then would overwrite settings not yet shown.
+            if (_settings != null && IsLoaded) {
                 _settings.WindowOpacity = e.NewValue;
                 NotifySettingsPreviewChanged();
             }

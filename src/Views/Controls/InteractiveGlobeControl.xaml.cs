@@ -349,8 +349,9 @@ namespace SpeedMonitor.Views.Controls
             float targetRotY = (float)-lon + 12.0f;
             // Tilt is scaled to 0.65 of the latitude and clamped to ±45 degrees. For example,
             // latitude 60 gives 39 degrees of tilt and latitude 80 is capped at 45. This is
-            // tighter than the ±60 degree drag limit.
-            float targetRotX = (float)lat * 0.65f;
+            // tighter than the ±60 degree drag limit. The sign is negated because a positive
+            // tilt turns the southern hemisphere toward the viewer.
+            float targetRotX = -(float)lat * 0.65f;
 
             _rotY = targetRotY;
             _rotX = Math.Clamp(targetRotX, -45f, 45f);
@@ -466,6 +467,14 @@ namespace SpeedMonitor.Views.Controls
                 ReleaseMouseCapture();
                 e.Handled = true;
             }
+        }
+
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+            // Capture taken away mid-drag, for example by switching windows, brings no button-up,
+            // so the drag ends here.
+            _isDragging = false;
         }
 
         protected override void OnRender(DrawingContext dc)
@@ -598,7 +607,7 @@ namespace SpeedMonitor.Views.Controls
             }
 
             // Meridian Lines
-            for (int lon = 0; lon < 180; lon += 30)
+            for (int lon = 0; lon < 360; lon += 30)
             {
                 float lonRad = lon * (float)(Math.PI / 180.0);
                 Point? lastP = null;

@@ -500,7 +500,8 @@ public partial class AppDataUsagePage : UserControl, IPageLifecycle
             {
                 try
                 {
-                    var startDate = DateTime.UtcNow.AddDays(-30);
+                    // The snapshot window follows the modal timeframe; Today is the last 24 hours.
+                    var startDate = DateTime.UtcNow.AddDays(timeframe == UsageTimeframe.Today ? -1 : timeframe == UsageTimeframe.Last7Days ? -7 : -30);
                     var snapshots = await _historyRepo.GetAppUsageSnapshotsAsync(app.AppName, startDate, DateTime.UtcNow);
                     if (snapshots.Count > 0)
                     {

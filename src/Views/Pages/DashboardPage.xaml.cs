@@ -541,11 +541,13 @@ namespace SpeedMonitor.Views.Pages
             // previous widths.
             if (combinedBytesPerSec > 1024)
             {
-                double app1 = combinedBytesPerSec * 0.52;
-                double app2 = combinedBytesPerSec * 0.28;
-                double app3 = combinedBytesPerSec * 0.11;
-                double app4 = combinedBytesPerSec * 0.06;
-                double app5 = combinedBytesPerSec * 0.03;
+                // Each row shows its own app's rate as read with the top-apps list; the bar is that
+                // rate's share of the combined traffic.
+                double app1 = _topApps.Count > 0 ? _topApps[0].CurrentDlRate + _topApps[0].CurrentUlRate : 0;
+                double app2 = _topApps.Count > 1 ? _topApps[1].CurrentDlRate + _topApps[1].CurrentUlRate : 0;
+                double app3 = _topApps.Count > 2 ? _topApps[2].CurrentDlRate + _topApps[2].CurrentUlRate : 0;
+                double app4 = _topApps.Count > 3 ? _topApps[3].CurrentDlRate + _topApps[3].CurrentUlRate : 0;
+                double app5 = _topApps.Count > 4 ? _topApps[4].CurrentDlRate + _topApps[4].CurrentUlRate : 0;
 
                 if (TxtAppRate1 != null) TxtAppRate1.Text = FormatHelper.FormatSpeed(app1, _activeSpeedUnit);
                 if (TxtAppRate2 != null) TxtAppRate2.Text = FormatHelper.FormatSpeed(app2, _activeSpeedUnit);

@@ -536,6 +536,8 @@ namespace SpeedMonitor.Views.Pages
             }
             catch
             {
+                // Another program can hold the clipboard open, and SetText then throws.
+                _ = _host?.ShowAlertModalAsync("Copy Failed", "The clipboard is in use by another program. Please try again.", "warning");
             }
         }
 

@@ -77,6 +77,7 @@ public partial class SettingsPage : System.Windows.Controls.UserControl, IPageLi
             // The cache always begins with the "AUTO" entry. BtnResetDefaults_Click removes it
             // again by Id, so the list never holds two of them.
             _cachedAdapters.Add(autoAdapter);
+            _cachedAdapters.AddRange(adapters);
 
             // 3. Speed Unit Preference
             if (ComboUnit != null)
@@ -273,7 +274,7 @@ public partial class SettingsPage : System.Windows.Controls.UserControl, IPageLi
             AlwaysOnTop = ChkAlwaysOnTop.IsChecked ?? true,
             LockPosition = ChkLockPosition.IsChecked ?? false,
             StartWithWindows = ChkStartWithWindows.IsChecked ?? true,
-            MinimizeToCircle = false,
+            MinimizeToCircle = _currentSettings.MinimizeToCircle,
             Theme = selectedTheme,
             WindowOpacity = SliderOpacity.Value,
             WindowPositionX = _currentSettings.WindowPositionX,

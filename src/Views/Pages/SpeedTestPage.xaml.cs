@@ -72,6 +72,8 @@ namespace SpeedMonitor.Views.Pages
         public void OnNavigatedTo()
         {
             HighlightSpeedStep(0); // Apply clean sync highlight to Step 01 on load
+            // The dial timer stopped on leaving starts again if the test is still running.
+            if (_speedTestEngine.IsRunning) _speedLerpTimer.Start();
             // Not awaited. Load errors are caught and logged inside the method.
             LoadSpeedTestHistoryAsync();
             _ = DetectIspDetailsAsync(); // Automatically query and render public ISP details
@@ -79,8 +81,8 @@ namespace SpeedMonitor.Views.Pages
 
         public void OnNavigatedFrom()
         {
-            // Only the animation timer stops on leaving. A running test and its progress updates
-            // carry on.
+            // Only the animation timer stops on leaving; OnNavigatedTo restarts it. A running test
+            // and its progress updates carry on.
             _speedLerpTimer.Stop();
         }
 
@@ -97,7 +99,16 @@ namespace SpeedMonitor.Views.Pages
             // DetectIspDetailsAsync and the XAML default.
             if (!string.IsNullOrEmpty(ip) && ip != "Auto-detecting..." && ip != "Detecting..." && ip != "Offline / Unavailable")
             {
-                Clipboard.SetText(ip);
+                try
+                {
+                    Clipboard.SetText(ip);
+                }
+                catch (System.Runtime.InteropServices.COMException)
+                {
+                    // Another program can hold the clipboard open, and SetText then throws.
+                    _ = _host?.ShowAlertModalAsync("Copy Failed", "The clipboard is in use by another program. Please try again.", iconType: "warning");
+                    return;
+                }
                 if (_host != null)
                 {
                     _ = _host.ShowAlertModalAsync("IP Address Copied", $"{ip} has been copied to your clipboard.", iconType: "clipboard");
@@ -1181,6 +1192,7 @@ namespace SpeedMonitor.Views.Pages
                             // Instant UI Insertion: Insert at the top of the collection directly without reloading to guarantee 100% responsive speed
                             _speedTestHistoryRecords.Insert(0, result);
                             _historyLoadedOffset++; _historyTotalCount++;
+                            if (TxtHistoryCountBadge != null) TxtHistoryCountBadge.Text = $"Showing {_speedTestHistoryRecords.Count} of {_historyTotalCount}";
                             for (int i = 1; i < _speedTestHistoryRecords.Count; i++)
                             {
                                 _speedTestHistoryRecords[i].RowIndex = i + 1;
@@ -1318,9 +1330,16 @@ namespace SpeedMonitor.Views.Pages
             if (confirmed)
             {
                 // The in-memory list is cleared only after the repository call returns. If the
-                // clear throws, the exception escapes this async void handler and the grid keeps
-                // its rows.
-                await _historyRepo.ClearSpeedTestHistoryAsync();
+                // clear throws, an error alert is shown and the grid keeps its rows.
+                try
+                {
+                    await _historyRepo.ClearSpeedTestHistoryAsync();
+                }
+                catch (Exception ex)
+                {
+                    await _host.ShowAlertModalAsync("Clear History Error", $"Failed to clear speed test history: {ex.Message}", iconType: "error");
+                    return;
+                }
                 _speedTestHistoryRecords.Clear();
                 
                 _historyLoadedOffset = 0;

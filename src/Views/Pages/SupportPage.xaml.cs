@@ -200,6 +200,8 @@ namespace SpeedMonitor.Views.Pages
         private async Task SendReplyAsync()
         {
             if (_selectedTicket == null) return;
+            // The reply belongs to the ticket open now; another ticket may be open when it returns.
+            var ticket = _selectedTicket;
             string msg = TxtReplyMessage.Text?.Trim() ?? string.Empty;
             if (string.IsNullOrEmpty(msg)) return;
 
@@ -210,15 +212,22 @@ namespace SpeedMonitor.Views.Pages
 
             try
             {
-                var reply = await _supportService.SendMessageAsync(_selectedTicket.Id, msg);
+                var reply = await _supportService.SendMessageAsync(ticket.Id, msg);
                 if (reply != null)
                 {
-                    _selectedTicket.Messages.Add(reply);
+                    ticket.Messages.Add(reply);
+                    // The thread shown is redrawn only if it is still this ticket's.
+                    if (!ReferenceEquals(ticket, _selectedTicket)) return;
                     // Clearing ItemsSource first forces the control to re-read the list. Assigning
                     // the same instance again would not redraw it.
                     ItemsMessages.ItemsSource = null;
-                    ItemsMessages.ItemsSource = _selectedTicket.Messages;
+                    ItemsMessages.ItemsSource = ticket.Messages;
                     ScrollMessages.ScrollToBottom();
+                }
+                else
+                {
+                    // The service reports a failed send as null; the typed text is put back.
+                    TxtReplyMessage.Text = msg;
                 }
             }
             finally
@@ -324,11 +333,16 @@ namespace SpeedMonitor.Views.Pages
                         ListTickets.SelectedItem = sel;
                     }
                 }
+                else
+                {
+                    // The service reports a failed request as null. The form stays open for a retry.
+                    MessageBox.Show("The ticket could not be submitted. Please try again.", "Support", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
             }
             finally
             {
-                // The blur is removed in every outcome once the submit attempt ends.
-                LoggedInContainer.Effect = null;
+                // The blur is removed once the overlay has closed; after a failed submit both stay.
+                if (ModalNewTicketOverlay.Visibility != Visibility.Visible) LoggedInContainer.Effect = null;
                 BtnSubmitTicket.IsEnabled = true;
             }
         }

@@ -65,6 +65,7 @@ namespace SpeedMonitor.Views.Pages
         {
             InitializeComponent();
             Loaded += WidgetLibraryPage_Loaded;
+            Unloaded += (s, e) => NetworkMonitorService.Instance.Release();
 
             // The active background is built in code and not taken from a resource, so it has to
             // be rebuilt when the theme changes. Posting to the dispatcher makes the refresh run
@@ -82,7 +83,8 @@ namespace SpeedMonitor.Views.Pages
 
         private void WidgetLibraryPage_Loaded(object sender, RoutedEventArgs e)
         {
-            // The shared monitor service is acquired every time the page is loaded.
+            // The shared monitor service is acquired every time the page is loaded and released
+            // when it is unloaded.
             NetworkMonitorService.Instance.Acquire();
 
             _cards.Clear();
