@@ -12,9 +12,10 @@ namespace SpeedMonitor.Services.UltimateAdmin;
 public interface ISupportService
 {
     /// <summary>
-    /// Gets the list of support tickets for the current installation/user.
+    /// Gets the list of support tickets for the current installation/user, or null when it could
+    /// not be loaded.
     /// </summary>
-    Task<List<TicketDto>> GetTicketsAsync(CancellationToken ct = default);
+    Task<List<TicketDto>?> GetTicketsAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Submits a new support ticket to the Ultimate Admin backend.

@@ -9,8 +9,8 @@ using SpeedMonitor.Services.Interfaces;
 namespace SpeedMonitor.Services.UltimateAdmin
 {
     /// <summary>
-    /// Thin wrapper over the shared client for support tickets; every failure becomes an empty list
-    /// or null instead of an exception.
+    /// Thin wrapper over the shared client for support tickets; every failure becomes null instead
+    /// of an exception.
     /// </summary>
     public class SupportService : ISupportService
     {
@@ -23,19 +23,18 @@ namespace SpeedMonitor.Services.UltimateAdmin
             _log = log;
         }
 
-        public async Task<List<TicketDto>> GetTicketsAsync(CancellationToken ct = default)
+        public async Task<List<TicketDto>?> GetTicketsAsync(CancellationToken ct = default)
         {
             try
             {
-                var result = await _client.GetAsync<List<TicketDto>>("support/tickets", ct);
                 // A null from the client, meaning a non-success status or an empty body, is
-                // returned as an empty list so callers can bind it directly.
-                return result ?? new List<TicketDto>();
+                // passed on, so callers can tell a failed load from a user with no tickets.
+                return await _client.GetAsync<List<TicketDto>>("support/tickets", ct);
             }
             catch (Exception ex)
             {
                 _log?.Error("Failed to fetch support tickets: " + ex.Message, ex, "SupportService");
-                return new List<TicketDto>();
+                return null;
             }
         }
 

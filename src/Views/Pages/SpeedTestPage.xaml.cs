@@ -454,7 +454,9 @@ namespace SpeedMonitor.Views.Pages
 
             if (DialGoShadow != null)
             {
-                DialGoShadow.Color = Color.FromRgb(0x02, 0x84, 0xC7);
+                DialGoShadow.Color = isDark
+                    ? Color.FromRgb(0x00, 0xE5, 0xFF)
+                    : Color.FromRgb(0x02, 0x84, 0xC7);
             }
             DialGoShadow?.BeginAnimation(DropShadowEffect.OpacityProperty, shadowOpacityAnim);
             DialGoShadow?.BeginAnimation(DropShadowEffect.BlurRadiusProperty, shadowBlurAnim);

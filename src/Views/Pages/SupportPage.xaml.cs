@@ -86,6 +86,12 @@ namespace SpeedMonitor.Views.Pages
             try
             {
                 var tickets = await _supportService.GetTicketsAsync();
+                if (tickets == null)
+                {
+                    // The service reports a failed load as null. The list already shown stays.
+                    MessageBox.Show("Your tickets could not be loaded. Please try again.", "Support", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
                 _tickets = tickets;
                 ListTickets.ItemsSource = _tickets;
                 TxtTicketCount.Text = $"Your Tickets ({_tickets.Count})";
@@ -131,6 +137,7 @@ namespace SpeedMonitor.Views.Pages
             }
             catch (Exception)
             {
+                MessageBox.Show("Your tickets could not be loaded. Please try again.", "Support", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
