@@ -202,7 +202,7 @@ public partial class App : Application
             var appUsageSvc   = _serviceProvider.GetRequiredService<IAppUsageService>();
             // The flags are independent: a silent start can also force setup, for example
             // "--autostart --reset".
-            bool isFirstRun = false;
+            bool forceSetup = false;
             bool isSilent = false;
             if (e.Args != null)
             {
@@ -218,14 +218,14 @@ public partial class App : Application
                     else if (arg.Equals("--force-setup", StringComparison.OrdinalIgnoreCase) ||
                              arg.Equals("--reset", StringComparison.OrdinalIgnoreCase))
                     {
-                        isFirstRun = true;
+                        forceSetup = true;
                     }
                     else if (arg.Equals("--setup", StringComparison.OrdinalIgnoreCase) &&
                              !AppSettingsModel.IsSetupAlreadyCompleted())
                     {
                         // "--setup" forces setup only if it has not been completed;
                         // "--force-setup" and "--reset" force it regardless.
-                        isFirstRun = true;
+                        forceSetup = true;
                     }
                 }
             }
@@ -237,7 +237,7 @@ public partial class App : Application
             // The repository passed here may still be initialising on the background task.
             _mainController = new SpeedMonitorController(networkSvc, appUsageSvc, historyRepo, log);
 
-            _mainController.Initialize(isFirstRun, isSilent);
+            _mainController.Initialize(forceSetup, isSilent);
             log.Info("SpeedMonitorController initialised successfully.", "App");
         }
         catch (Exception ex)

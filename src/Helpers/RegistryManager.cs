@@ -17,8 +17,8 @@ public static class RegistryManager
     /// </summary>
     public static RegistryKey? OpenProtection()
     {
-        string safeName = "SOFTWARE\\SpeedMonitor";
-        return Registry.CurrentUser.CreateSubKey(safeName);
+        string userKeyPath = "SOFTWARE\\SpeedMonitor";
+        return Registry.CurrentUser.CreateSubKey(userKeyPath);
     }
 
     /// <summary>
@@ -29,20 +29,20 @@ public static class RegistryManager
         try
         {
             // Try SpeedMonitor on CurrentUser first (PERMANENT storage)
-            string safeName = "SOFTWARE\\SpeedMonitor";
-            using (var subKey = Registry.CurrentUser.OpenSubKey(safeName))
+            string userKeyPath = "SOFTWARE\\SpeedMonitor";
+            using (var subKey = Registry.CurrentUser.OpenSubKey(userKeyPath))
             {
                 var val = subKey?.GetValue(key);
                 if (val != null) return val;
             }
 
             // Try the legacy protection key on CurrentUser
-            string? originalName = "Software\\Internet_Speed_Monito\\Protection";
+            string? legacyKeyPath = "Software\\Internet_Speed_Monito\\Protection";
             // Lookup order matters: a value in the first key shadows older copies in the legacy
             // and machine-wide keys.
-            if (!string.IsNullOrEmpty(originalName))
+            if (!string.IsNullOrEmpty(legacyKeyPath))
             {
-                using (var subKey = Registry.CurrentUser.OpenSubKey(originalName))
+                using (var subKey = Registry.CurrentUser.OpenSubKey(legacyKeyPath))
                 {
                     var val = subKey?.GetValue(key);
                     if (val != null) return val;
@@ -52,8 +52,8 @@ public static class RegistryManager
             // Fallback to LocalMachine (Machine-wide settings)
             try
             {
-                string mSafe = "SOFTWARE\\SpeedMonitor";
-                using (var subKey = Registry.LocalMachine.OpenSubKey(mSafe))
+                string machineKeyPath = "SOFTWARE\\SpeedMonitor";
+                using (var subKey = Registry.LocalMachine.OpenSubKey(machineKeyPath))
                 {
                     var val = subKey?.GetValue(key);
                     if (val != null) return val;
@@ -133,8 +133,8 @@ public static class RegistryManager
         // Write to SpeedMonitor on CurrentUser (PERMANENT STORAGE)
         try
         {
-            string safeName = "SOFTWARE\\SpeedMonitor";
-            using (var subKey = Registry.CurrentUser.CreateSubKey(safeName))
+            string userKeyPath = "SOFTWARE\\SpeedMonitor";
+            using (var subKey = Registry.CurrentUser.CreateSubKey(userKeyPath))
             {
                 subKey.SetValue(key, value);
             }
@@ -144,10 +144,10 @@ public static class RegistryManager
         // Write to the legacy protection key on CurrentUser (BACKUP PERSISTENCE)
         try
         {
-            string? originalName = "Software\\Internet_Speed_Monito\\Protection";
-            if (!string.IsNullOrEmpty(originalName))
+            string? legacyKeyPath = "Software\\Internet_Speed_Monito\\Protection";
+            if (!string.IsNullOrEmpty(legacyKeyPath))
             {
-                using (var subKey = Registry.CurrentUser.CreateSubKey(originalName))
+                using (var subKey = Registry.CurrentUser.CreateSubKey(legacyKeyPath))
                 {
                     subKey.SetValue(key, value);
                 }
@@ -158,10 +158,10 @@ public static class RegistryManager
         // Attempt to write to LocalMachine (Machine-wide settings), graceful without Admin rights
         try
         {
-            string mSafe = "SOFTWARE\\SpeedMonitor";
+            string machineKeyPath = "SOFTWARE\\SpeedMonitor";
             // Without administrator rights both calls throw and the catch below keeps the user
             // writes.
-            using (var subKey = Registry.LocalMachine.OpenSubKey(mSafe, true) ?? Registry.LocalMachine.CreateSubKey(mSafe))
+            using (var subKey = Registry.LocalMachine.OpenSubKey(machineKeyPath, true) ?? Registry.LocalMachine.CreateSubKey(machineKeyPath))
             {
                 subKey?.SetValue(key, value);
             }
@@ -177,8 +177,8 @@ public static class RegistryManager
     {
         try
         {
-            string safeName = "SOFTWARE\\SpeedMonitor";
-            using (var subKey = Registry.CurrentUser.OpenSubKey(safeName, true))
+            string userKeyPath = "SOFTWARE\\SpeedMonitor";
+            using (var subKey = Registry.CurrentUser.OpenSubKey(userKeyPath, true))
             {
                 subKey?.DeleteValue(key, false);
             }

@@ -218,7 +218,7 @@ public static class SmoothScrollHelper
             return;
         }
 
-        bool isShift = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
+        bool scrollHorizontally = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
 
         bool hasVertical = sv.ScrollableHeight > 0;
         bool hasHorizontal = sv.ScrollableWidth > 0;
@@ -226,19 +226,19 @@ public static class SmoothScrollHelper
         // Shift switches the axis; if the requested axis cannot scroll but the other can, the
         // wheel falls through to the other axis, and if neither can, the event is left unhandled
         // for outer scrollers.
-        if (!isShift)
+        if (!scrollHorizontally)
         {
-            if (!hasVertical && hasHorizontal) isShift = true;
+            if (!hasVertical && hasHorizontal) scrollHorizontally = true;
             else if (!hasVertical) return;
         }
-        else if (isShift)
+        else if (scrollHorizontally)
         {
-            if (!hasHorizontal && hasVertical) isShift = false;
+            if (!hasHorizontal && hasVertical) scrollHorizontally = false;
             else if (!hasHorizontal) return;
         }
 
         // A nested scroller that can still move in this direction owns the event.
-        if (FindScrollableDescendant(sv, e.OriginalSource as DependencyObject, !isShift, e.Delta) != null)
+        if (FindScrollableDescendant(sv, e.OriginalSource as DependencyObject, !scrollHorizontally, e.Delta) != null)
         {
             return;
         }
@@ -267,7 +267,7 @@ public static class SmoothScrollHelper
 
         double scrollAmount = deltaFactor * step;
 
-        if (!isShift)
+        if (!scrollHorizontally)
         {
             // Successive wheel notches stack onto the pending target rather than the current
             // offset, so fast wheeling accumulates distance instead of restarting from wherever

@@ -30,7 +30,7 @@ namespace SpeedMonitor.Helpers
             public ulong ullAvailExtendedVirtual;
         }
 
-        private long _i0, _k0, _u0;
+        private long _prevIdle, _prevKernel, _prevUser;
         private bool _cpuInit;
         private double _lastCpu;
 
@@ -53,8 +53,8 @@ namespace SpeedMonitor.Helpers
             {
                 // Kernel time includes idle time, so busy share is (kernel + user − idle) /
                 // (kernel + user).
-                var total = (user - _u0) + (kernel - _k0);
-                var idleDelta = idle - _i0;
+                var total = (user - _prevUser) + (kernel - _prevKernel);
+                var idleDelta = idle - _prevIdle;
                 if (total > 0)
                 {
                     var pct = (total - idleDelta) * 100.0 / total;
@@ -62,7 +62,7 @@ namespace SpeedMonitor.Helpers
                 }
             }
             // The first call only records the baseline and returns the previous value, 0 at first.
-            _i0 = idle; _k0 = kernel; _u0 = user; _cpuInit = true;
+            _prevIdle = idle; _prevKernel = kernel; _prevUser = user; _cpuInit = true;
             return _lastCpu;
         }
 

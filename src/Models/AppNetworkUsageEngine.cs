@@ -294,10 +294,10 @@ public class AppNetworkUsageEngine
                                     // "WindowsStore.exe".
                                     if (!exePath.Contains('\\') && !exePath.Contains('/'))
                                     {
-                                        // The check is nDot > 0, not >= 0, so an ID that starts
+                                        // The check is underscoreIndex > 0, not >= 0, so an ID that starts
                                         // with '_' keeps its full text.
-                                        var nDot = exePath.IndexOf('_');
-                                        var rawFamily = nDot > 0 ? exePath.Substring(0, nDot) : exePath;
+                                        var underscoreIndex = exePath.IndexOf('_');
+                                        var rawFamily = underscoreIndex > 0 ? exePath.Substring(0, underscoreIndex) : exePath;
                                         if (rawFamily.StartsWith("Microsoft.", StringComparison.OrdinalIgnoreCase))
                                             rawFamily = rawFamily.Substring("Microsoft.".Length);
                                         friendlyName = rawFamily + ".exe";
@@ -353,22 +353,22 @@ public class AppNetworkUsageEngine
 
                     if (netSummary != null && netSummary.Count > 0)
                     {
-                        long clNetDl = 0, clNetUl = 0;
+                        long adapterDl = 0, adapterUl = 0;
                         foreach (var nu in netSummary)
                         {
-                            clNetDl += (long)nu.BytesReceived;
-                            clNetUl += (long)nu.BytesSent;
+                            adapterDl += (long)nu.BytesReceived;
+                            adapterUl += (long)nu.BytesSent;
                         }
 
                         // The adapter totals only win when they are nonzero. A profile that
                         // reports 0 bytes keeps the per-app sums, so percentages still have a
                         // denominator.
-                        if (clNetDl + clNetUl > 0)
+                        if (adapterDl + adapterUl > 0)
                         {
                             // Use the adapter-level totals of the internet profile
-                            winRtNetDownloadTotal = clNetDl;
-                            winRtNetUploadTotal = clNetUl;
-                            winRtNetTotal = clNetDl + clNetUl;
+                            winRtNetDownloadTotal = adapterDl;
+                            winRtNetUploadTotal = adapterUl;
+                            winRtNetTotal = adapterDl + adapterUl;
 
                             long currentWinRtDl = aggregated.Values.Sum(v => v.Dl);
                             long currentWinRtUl = aggregated.Values.Sum(v => v.Ul);
@@ -376,8 +376,8 @@ public class AppNetworkUsageEngine
                             // the system row. For example, adapter download of 10 GB against app
                             // download of 8 GB adds 2 GB. If the apps already exceed the adapter
                             // figure, the gap is clamped to 0 and nothing is removed.
-                            long syntheticDlGap = Math.Max(0, clNetDl - currentWinRtDl);
-                            long syntheticUlGap = Math.Max(0, clNetUl - currentWinRtUl);
+                            long syntheticDlGap = Math.Max(0, adapterDl - currentWinRtDl);
+                            long syntheticUlGap = Math.Max(0, adapterUl - currentWinRtUl);
 
                             if (syntheticDlGap > 0 || syntheticUlGap > 0)
                             {
@@ -412,9 +412,9 @@ public class AppNetworkUsageEngine
         // values that contain '\' are read, which skips package families and the system label.
         System.Threading.Tasks.Parallel.ForEach(aggregated.Values, val =>
         {
-            if (!string.IsNullOrEmpty(val.Item3) && val.Item3.Contains('\\'))
+            if (!string.IsNullOrEmpty(val.ExePath) && val.ExePath.Contains('\\'))
             {
-                var exePath = val.Item3;
+                var exePath = val.ExePath;
                 var fileDesc = Path.GetFileNameWithoutExtension(exePath);
                 var company = string.Empty;
                 var version = string.Empty;
@@ -1165,8 +1165,8 @@ public class AppNetworkUsageEngine
         {
             // Same package-family rule as in GetAppUsageDataAsync. The two must agree, or history
             // matching by app name fails for packaged apps.
-            int nDot = dosPath.IndexOf('_');
-            string family = nDot > 0 ? dosPath.Substring(0, nDot) : dosPath;
+            int underscoreIndex = dosPath.IndexOf('_');
+            string family = underscoreIndex > 0 ? dosPath.Substring(0, underscoreIndex) : dosPath;
             if (family.StartsWith("Microsoft.", StringComparison.OrdinalIgnoreCase))
                 family = family.Substring("Microsoft.".Length);
             friendlyName = family;

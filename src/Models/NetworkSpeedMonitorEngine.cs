@@ -228,8 +228,8 @@ public class NetworkSpeedMonitorEngine : IDisposable
 
                 var allNics = NetworkInterface.GetAllNetworkInterfaces();
 
-                double dlKbps = 0;
-                double ulKbps = 0;
+                double dlRate = 0;
+                double ulRate = 0;
                 long dlDelta = 0;
                 long ulDelta = 0;
                 string adapterName = "No Network";
@@ -263,24 +263,24 @@ public class NetworkSpeedMonitorEngine : IDisposable
                         if (_adapterSamples.TryGetValue(targetNic.Id, out var last))
                         {
                             // Guard against counters that went backwards (e.g. adapter reset)
-                            long rawDelta = currentRx >= last.RxBytes ? (currentRx - last.RxBytes) : 0;
+                            long rxRawDelta = currentRx >= last.RxBytes ? (currentRx - last.RxBytes) : 0;
                             long txRawDelta = currentTx >= last.TxBytes ? (currentTx - last.TxBytes) : 0;
 
-                            double dlBytesPerSec = rawDelta / elapsedSeconds;
+                            double dlBytesPerSec = rxRawDelta / elapsedSeconds;
                             double ulBytesPerSec = txRawDelta / elapsedSeconds;
 
-                            // Despite the Kbps names these hold bytes per second; FormatSpeedParts
-                            // converts them to the chosen unit.
-                            dlKbps = dlBytesPerSec;
-                            ulKbps = ulBytesPerSec;
-                            dlDelta = rawDelta;
+                            // These hold bytes per second; FormatSpeedParts converts them to the
+                            // chosen unit.
+                            dlRate = dlBytesPerSec;
+                            ulRate = ulBytesPerSec;
+                            dlDelta = rxRawDelta;
                             ulDelta = txRawDelta;
 
                             // The first delta after Start spans an unknown idle gap, so it is left
                             // out of the session totals.
                             if (!_isFirstTick)
                             {
-                                _metrics.SessionDownloadedBytes += rawDelta;
+                                _metrics.SessionDownloadedBytes += rxRawDelta;
                                 _metrics.SessionUploadedBytes += txRawDelta;
                             }
                         }
@@ -316,20 +316,20 @@ public class NetworkSpeedMonitorEngine : IDisposable
                 if (_isFirstTick)
                 {
                     _isFirstTick = false;
-                    dlKbps = 0;
-                    ulKbps = 0;
+                    dlRate = 0;
+                    ulRate = 0;
                     dlDelta = 0;
                     ulDelta = 0;
                 }
 
-                var (dlVal, dlUnit) = FormatHelper.FormatSpeedParts(dlKbps, _speedUnit);
-                var (ulVal, ulUnit) = FormatHelper.FormatSpeedParts(ulKbps, _speedUnit);
+                var (dlVal, dlUnit) = FormatHelper.FormatSpeedParts(dlRate, _speedUnit);
+                var (ulVal, ulUnit) = FormatHelper.FormatSpeedParts(ulRate, _speedUnit);
 
                 _metrics.ElapsedSeconds = elapsedSeconds;
                 _metrics.DownloadBytesDelta = dlDelta;
                 _metrics.UploadBytesDelta = ulDelta;
-                _metrics.DownloadBytesPerSec = dlKbps;
-                _metrics.UploadBytesPerSec = ulKbps;
+                _metrics.DownloadBytesPerSec = dlRate;
+                _metrics.UploadBytesPerSec = ulRate;
                 _metrics.DownloadValue = dlVal;
                 _metrics.DownloadUnit = dlUnit;
                 _metrics.UploadValue = ulVal;
@@ -358,10 +358,10 @@ public class NetworkSpeedMonitorEngine : IDisposable
                 _metrics.SpeedDisplayUnit = _speedUnit;
 
                 // Peaks only rise; they are cleared only by ResetSession.
-                if (dlKbps > _metrics.PeakDownloadBytesPerSec)
-                    _metrics.PeakDownloadBytesPerSec = dlKbps;
-                if (ulKbps > _metrics.PeakUploadBytesPerSec)
-                    _metrics.PeakUploadBytesPerSec = ulKbps;
+                if (dlRate > _metrics.PeakDownloadBytesPerSec)
+                    _metrics.PeakDownloadBytesPerSec = dlRate;
+                if (ulRate > _metrics.PeakUploadBytesPerSec)
+                    _metrics.PeakUploadBytesPerSec = ulRate;
 
                 // Raised on the timer thread while the lock is held, always with the same metrics
                 // instance, so handlers must marshal to the UI and must not call back into this

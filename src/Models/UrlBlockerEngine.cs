@@ -452,7 +452,7 @@ public class UrlBlockerEngine
 
             // The DNS flush is started but not awaited, so success is reported before the flush
             // finishes.
-            FlushDnsAsync();
+            StartDnsFlush();
             return new BlockerOperationResult { Success = true, Message = "Applied successfully." };
         }
         catch (UnauthorizedAccessException)
@@ -477,11 +477,11 @@ public class UrlBlockerEngine
     }
 
     /// <summary>
-    /// Despite its name, this method returns at once and the work runs in the background. Both the
+    /// This method returns at once and the work runs in the background. Both the
     /// resolver API and ipconfig are tried, ipconfig waits at most 2 seconds, and all errors are
     /// swallowed.
     /// </summary>
-    public static void FlushDnsAsync()
+    public static void StartDnsFlush()
     {
         Task.Run(() =>
         {

@@ -29,7 +29,7 @@ namespace SpeedMonitor.Services.UltimateAdmin
         /// </summary>
         private readonly Dictionary<string, DateTime> _seenNotificationDates = new(StringComparer.OrdinalIgnoreCase);
 
-        private static readonly HashSet<string> AllowedAppProtocols = new(StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> AllowedAppActions = new(StringComparer.OrdinalIgnoreCase)
         {
             "app://support",
             "app://update",
@@ -127,7 +127,7 @@ namespace SpeedMonitor.Services.UltimateAdmin
 
             var url = actionUrl.Trim();
 
-            if (AllowedAppProtocols.Contains(url))
+            if (AllowedAppActions.Contains(url))
             {
                 _log?.Info($"Executing internal app action: {url}", "NotificationService");
                 AppActionRequested?.Invoke(url);

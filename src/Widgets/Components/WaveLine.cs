@@ -70,7 +70,7 @@ public class WaveLine : FrameworkElement
             Build(pts, false, h));
     }
 
-    private static double Cl(double y, double h) => Math.Min(h, Math.Max(0, y));
+    private static double Clamp(double y, double h) => Math.Min(h, Math.Max(0, y));
 
     private static Geometry Build(Point[] p, bool area, double h)
     {
@@ -89,8 +89,8 @@ public class WaveLine : FrameworkElement
                 // Catmull-Rom to Bezier: each control point is offset by one sixth of the
                 // neighbour difference; Y is clamped so steep changes cannot curve outside the
                 // element.
-                var c1 = new Point(p1.X + (p2.X - p0.X) / 6, Cl(p1.Y + (p2.Y - p0.Y) / 6, h));
-                var c2 = new Point(p2.X - (p3.X - p1.X) / 6, Cl(p2.Y - (p3.Y - p1.Y) / 6, h));
+                var c1 = new Point(p1.X + (p2.X - p0.X) / 6, Clamp(p1.Y + (p2.Y - p0.Y) / 6, h));
+                var c2 = new Point(p2.X - (p3.X - p1.X) / 6, Clamp(p2.Y - (p3.Y - p1.Y) / 6, h));
                 // Segments of the fill are unstroked; only the separate line pass draws the
                 // outline.
                 c.BezierTo(c1, c2, p2, !area, true);

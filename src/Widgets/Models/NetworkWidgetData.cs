@@ -20,7 +20,7 @@ public sealed class NetworkWidgetData : INotifyPropertyChanged
         // raised synchronously; otherwise it is queued and fires after the setter has returned.
         if (app?.Dispatcher != null && !app.Dispatcher.CheckAccess())
         {
-            app.Dispatcher.BeginInvoke(new System.Action(() =>
+            app.Dispatcher.BeginInvoke(new Action(() =>
                 PropertyChanged?.Invoke(this, new(n))));
         }
         else
@@ -109,7 +109,7 @@ public sealed class NetworkWidgetData : INotifyPropertyChanged
         Format(_down, _speedUnit, out var dv, out var du);
         // Each direction is formatted on its own, so download and upload can show different units
         // under the auto modes.
-        Format(_up, _speedUnit, out var uv, out var uw2);
+        Format(_up, _speedUnit, out var uv, out var uu);
         Format(_down + _up, _speedUnit, out var tv, out var tu);
         // Non-short-circuit | so both fields are updated and notified even when the first one
         // changed.
@@ -117,7 +117,7 @@ public sealed class NetworkWidgetData : INotifyPropertyChanged
             SetStr(ref _downUnit, du, nameof(DownloadUnit)))
             Raise(nameof(DownloadSpeedText));
         if (SetStr(ref _upVal, uv, nameof(UploadValueText)) |
-            SetStr(ref _upUnit, uw2, nameof(UploadUnit)))
+            SetStr(ref _upUnit, uu, nameof(UploadUnit)))
             Raise(nameof(UploadSpeedText));
         SetStr(ref _totVal, tv, nameof(TotalValueText));
         SetStr(ref _totUnit, tu, nameof(TotalUnit));
