@@ -126,7 +126,7 @@ public partial class App : Application
                     });
                 },
                 null,
-                -1,
+                Timeout.Infinite,
                 false);
         }
         catch { }
@@ -143,7 +143,7 @@ public partial class App : Application
                     try
                     {
                         // Trigger richer notification check on signaling
-                        var notificationService = _serviceProvider?.GetService<Services.UltimateAdmin.INotificationService>();
+                        var notificationService = _serviceProvider?.GetService<INotificationService>();
                         // The task is not awaited, so a fault inside the check is not observed by
                         // this catch.
                         notificationService?.CheckNotificationsAsync().ConfigureAwait(false);
@@ -151,7 +151,7 @@ public partial class App : Application
                     catch { }
                 },
                 null,
-                -1,
+                Timeout.Infinite,
                 false);
         }
         catch { }

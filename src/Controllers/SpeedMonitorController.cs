@@ -24,7 +24,7 @@ namespace SpeedMonitor.Controllers
         private readonly SettingsController _settingsController;
         private readonly TrayIconController _trayController;
         private readonly CompactCircleWidget _compactWidget;
-        private readonly Models.SystemPerformanceEngine _perfEngine;
+        private readonly SystemPerformanceEngine _perfEngine;
         private MainWindow? _mainWindow;
         private StartupWindow? _activeStartupWizard;
         private List<NetworkAdapterModel> _cachedAdapters = new();
@@ -45,7 +45,7 @@ namespace SpeedMonitor.Controllers
             _settingsController = new SettingsController();
             _trayController = new TrayIconController(log);
             _compactWidget = new CompactCircleWidget();
-            _perfEngine = new Models.SystemPerformanceEngine(refreshMs: 1000);
+            _perfEngine = new SystemPerformanceEngine(refreshMs: 1000);
         }
 
         /// <summary>Gets the lazily-created MainWindow.</summary>
@@ -311,7 +311,7 @@ namespace SpeedMonitor.Controllers
                         }
                     }, System.Windows.Threading.DispatcherPriority.Background);
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     _log.Debug("Background adapter scan error: " + ex.Message, "SpeedMonitorController");
                 }
@@ -357,7 +357,7 @@ namespace SpeedMonitor.Controllers
 
                     _log.Info("Ultimate Admin services background initialization complete.", "SpeedMonitorController");
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     _log.Debug($"Ultimate Admin background init deferred: {ex.Message}", "SpeedMonitorController");
                 }
@@ -368,7 +368,7 @@ namespace SpeedMonitor.Controllers
 
         // ─── Speed Event Handler ──────────────────────────────────────────────────
 
-        private void OnSpeedUpdated(SpeedMonitor.Models.SpeedMetricsModel metrics)
+        private void OnSpeedUpdated(SpeedMetricsModel metrics)
         {
             // Offload CPU-bound and disk-bound app usage attribution to a background task
             System.Threading.Tasks.Task.Run(() =>
@@ -452,7 +452,7 @@ namespace SpeedMonitor.Controllers
                 _trayController.SetDashboardVisibleState(false);
                 _trayController.SetFloatingWidgetVisibleState(true);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _log.Error("Failed to show compact circle widget.", ex, "SpeedMonitorController");
             }
@@ -487,7 +487,7 @@ namespace SpeedMonitor.Controllers
                 win.Activate();
                 _trayController.SetDashboardVisibleState(true);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _log.Error("Failed to open main window (keep widget).", ex, "SpeedMonitorController");
             }
@@ -528,7 +528,7 @@ namespace SpeedMonitor.Controllers
                     win.DisplayNotification(_activeNotification);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _log.Error("Failed to restore main window.", ex, "SpeedMonitorController");
             }
@@ -632,7 +632,7 @@ namespace SpeedMonitor.Controllers
                 }, localBannerPath);
                 _activeToastWindow.Show();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _log.Warn("Failed to display desktop toast window: " + ex.Message, "SpeedMonitorController");
             }
@@ -771,7 +771,7 @@ namespace SpeedMonitor.Controllers
                     _trayController.SetFloatingWidgetVisibleState(true);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _log.Error("Failed to toggle desktop widget.", ex, "SpeedMonitorController");
             }
@@ -801,7 +801,7 @@ namespace SpeedMonitor.Controllers
                 win.Activate();
                 _trayController.SetDashboardVisibleState(true);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _log.Error("Failed to open Speed Test from tray.", ex, "SpeedMonitorController");
             }
@@ -848,7 +848,7 @@ namespace SpeedMonitor.Controllers
                 win.Activate();
                 _trayController.SetDashboardVisibleState(true);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _log.Error("Failed to open Widget Styles from tray.", ex, "SpeedMonitorController");
             }
@@ -938,7 +938,7 @@ namespace SpeedMonitor.Controllers
                 setupWindow.Show();
                 setupWindow.Activate();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _log.Error("Failed to open StartupWindow.", ex, "SpeedMonitorController");
             }
@@ -946,7 +946,7 @@ namespace SpeedMonitor.Controllers
 
         // ─── Settings Handlers ────────────────────────────────────────────────────
 
-        private void OnSettingsSaved(SpeedMonitor.Models.AppSettingsModel updated)
+        private void OnSettingsSaved(AppSettingsModel updated)
         {
             _settingsController.SaveSettings(updated);
 
@@ -967,20 +967,20 @@ namespace SpeedMonitor.Controllers
             }
         }
 
-        private void ApplyWidgetDisplayMode(SpeedMonitor.Models.WidgetMode mode, bool alwaysOnTop)
+        private void ApplyWidgetDisplayMode(WidgetMode mode, bool alwaysOnTop)
         {
             switch (mode)
             {
                 // Modes other than Hidden and Desktop, including unknown values, are treated as
                 // Floating. Only Floating applies the always-on-top setting.
-                case SpeedMonitor.Models.WidgetMode.Hidden:
+                case WidgetMode.Hidden:
                     _compactWidget.Hide();
                     break;
-                case SpeedMonitor.Models.WidgetMode.Desktop:
+                case WidgetMode.Desktop:
                     _compactWidget.Show();
                     _compactWidget.SetDesktopPinned(true);
                     break;
-                case SpeedMonitor.Models.WidgetMode.Floating:
+                case WidgetMode.Floating:
                 default:
                     _compactWidget.Show();
                     _compactWidget.SetDesktopPinned(false);
@@ -994,7 +994,7 @@ namespace SpeedMonitor.Controllers
         /// These values go to the shared widget data rather than the widget window, so every view
         /// that reads that data picks them up.
         /// </summary>
-        private void ApplyWidgetVisibilitySettings(SpeedMonitor.Models.AppSettingsModel settings)
+        private void ApplyWidgetVisibilitySettings(AppSettingsModel settings)
         {
             var networkData = SpeedMonitor.Widgets.Services.NetworkMonitorService.Instance.Data;
             networkData.SpeedUnit = settings.SpeedDisplayUnit;
@@ -1058,7 +1058,7 @@ namespace SpeedMonitor.Controllers
                             // number of rows saved.
                             var snapshots = apps
                                 .Where(a => a.TotalBytes > 0)
-                                .Select(a => new SpeedMonitor.Services.Interfaces.AppUsageSnapshot
+                                .Select(a => new AppUsageSnapshot
                                 {
                                     AppName = a.AppName,
                                     FriendlyName = a.DisplayName,

@@ -410,7 +410,7 @@ public class AppNetworkUsageEngine
         var metaLookup = new ConcurrentDictionary<string, (string DisplayName, string CompanyName, string ProductVersion)>(StringComparer.OrdinalIgnoreCase);
         // File version reads run in parallel because every row with a path needs disk access. Only
         // values that contain '\' are read, which skips package families and the system label.
-        System.Threading.Tasks.Parallel.ForEach(aggregated.Values, val =>
+        Parallel.ForEach(aggregated.Values, val =>
         {
             if (!string.IsNullOrEmpty(val.ExePath) && val.ExePath.Contains('\\'))
             {
@@ -1024,15 +1024,15 @@ public class AppNetworkUsageEngine
     // STATIC HELPER METHODS (profile/path resolution)
     // ==================================================================================
 
-    public static List<Windows.Networking.Connectivity.ConnectionProfile> GetTargetActiveConnectionProfiles()
+    public static List<ConnectionProfile> GetTargetActiveConnectionProfiles()
     {
-        var activeProfiles = new List<Windows.Networking.Connectivity.ConnectionProfile>();
+        var activeProfiles = new List<ConnectionProfile>();
         try
         {
-            var internetProfile = Windows.Networking.Connectivity.NetworkInformation.GetInternetConnectionProfile();
+            var internetProfile = NetworkInformation.GetInternetConnectionProfile();
             if (internetProfile != null) activeProfiles.Add(internetProfile);
 
-            var allProfiles = Windows.Networking.Connectivity.NetworkInformation.GetConnectionProfiles();
+            var allProfiles = NetworkInformation.GetConnectionProfiles();
             if (allProfiles != null)
             {
                 foreach (var p in allProfiles)
@@ -1042,9 +1042,9 @@ public class AppNetworkUsageEngine
                     if (internetProfile != null && string.Equals(p.ProfileName, internetProfile.ProfileName, StringComparison.OrdinalIgnoreCase))
                         continue;
                     var level = p.GetNetworkConnectivityLevel();
-                    if (level == Windows.Networking.Connectivity.NetworkConnectivityLevel.InternetAccess ||
-                        level == Windows.Networking.Connectivity.NetworkConnectivityLevel.ConstrainedInternetAccess ||
-                        level == Windows.Networking.Connectivity.NetworkConnectivityLevel.LocalAccess)
+                    if (level == NetworkConnectivityLevel.InternetAccess ||
+                        level == NetworkConnectivityLevel.ConstrainedInternetAccess ||
+                        level == NetworkConnectivityLevel.LocalAccess)
                     {
                         activeProfiles.Add(p);
                     }
@@ -1110,8 +1110,8 @@ public class AppNetworkUsageEngine
         return devicePath;
     }
 
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, (string FriendlyName, string CompanyName, string FileDescription, string ProductVersion)> _fileMetaCache 
-        = new System.Collections.Concurrent.ConcurrentDictionary<string, (string, string, string, string)>(StringComparer.OrdinalIgnoreCase);
+    private static readonly ConcurrentDictionary<string, (string FriendlyName, string CompanyName, string FileDescription, string ProductVersion)> _fileMetaCache 
+        = new ConcurrentDictionary<string, (string, string, string, string)>(StringComparer.OrdinalIgnoreCase);
 
     private static (string FriendlyName, string CompanyName, string FileDescription, string ProductVersion) GetCachedFileMetadata(string dosPath)
     {
@@ -1128,7 +1128,7 @@ public class AppNetworkUsageEngine
             {
                 if (File.Exists(path))
                 {
-                    var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(path);
+                    var info = FileVersionInfo.GetVersionInfo(path);
                     company = info.CompanyName?.Trim() ?? string.Empty;
                     if (!string.IsNullOrWhiteSpace(info.FileDescription))
                     {

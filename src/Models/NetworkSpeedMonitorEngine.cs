@@ -167,7 +167,7 @@ public class NetworkSpeedMonitorEngine : IDisposable
                 try
                 {
                     var ipProps = nic.GetIPProperties();
-                    var ipv4 = ipProps.UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+                    var ipv4 = ipProps.UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
                     if (ipv4 != null)
                     {
                         model.IpAddress = ipv4.Address.ToString();
@@ -175,7 +175,7 @@ public class NetworkSpeedMonitorEngine : IDisposable
                         model.SubnetMask = ipv4.IPv4Mask?.ToString() ?? "255.255.255.0";
                     }
 
-                    var gateway = ipProps.GatewayAddresses.FirstOrDefault(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+                    var gateway = ipProps.GatewayAddresses.FirstOrDefault(g => g.Address.AddressFamily == AddressFamily.InterNetwork);
                     // An all-zero IPv4 gateway counts as no gateway, so the adapter is not marked
                     // as having internet.
                     if (gateway != null && !string.IsNullOrEmpty(gateway.Address.ToString()) && gateway.Address.ToString() != "0.0.0.0")
@@ -184,7 +184,7 @@ public class NetworkSpeedMonitorEngine : IDisposable
                         model.HasInternetGateway = true;
                     }
 
-                    var dns = ipProps.DnsAddresses.Where(d => d.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Select(d => d.ToString()).ToList();
+                    var dns = ipProps.DnsAddresses.Where(d => d.AddressFamily == AddressFamily.InterNetwork).Select(d => d.ToString()).ToList();
                     if (dns.Count > 0)
                     {
                         model.DnsServers = string.Join(", ", dns);
@@ -478,7 +478,7 @@ public class NetworkSpeedMonitorEngine : IDisposable
         try
         {
             // OS internet connection profile
-            var profile = Windows.Networking.Connectivity.NetworkInformation.GetInternetConnectionProfile();
+            var profile = NetworkInformation.GetInternetConnectionProfile();
             if (profile?.NetworkAdapter != null)
             {
                 // Adapter ids may or may not carry braces, so several forms of the GUID are

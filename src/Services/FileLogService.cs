@@ -266,7 +266,7 @@ namespace SpeedMonitor.Services
                     FileMode.Append,
                     FileAccess.Write,
                     FileShare.Read,
-                    MaxQueueDepth,
+                    4096,
                     useAsync: false);
                 _writer = new StreamWriter(stream, Encoding.UTF8) { AutoFlush = false };
             }
