@@ -560,7 +560,7 @@ namespace SpeedMonitor.Views.Controls
             DrawFlightArcs(dc, cx, cy, R, cosY, sinY, cosX, sinX);
 
             // Render pinned geolocation hub marker at user coordinates (utilizing cached semi-transparent and solid brushes)
-            DrawUserPinAndBadge(dc, cx, cy, R, cosY, sinY, cosX, sinX);
+            DrawUserPin(dc, cx, cy, R, cosY, sinY, cosX, sinX);
         }
 
         private void DrawGraticules(DrawingContext dc, float cx, float cy, float R, float cosY, float sinY, float cosX, float sinX)
@@ -696,7 +696,7 @@ namespace SpeedMonitor.Views.Controls
             }
         }
 
-        private void DrawUserPinAndBadge(DrawingContext dc, float cx, float cy, float R, float cosY, float sinY, float cosX, float sinX)
+        private void DrawUserPin(DrawingContext dc, float cx, float cy, float R, float cosY, float sinY, float cosX, float sinX)
         {
             float latRad = (float)UserLatitude * (float)(Math.PI / 180.0);
             float lonRad = (float)UserLongitude * (float)(Math.PI / 180.0);

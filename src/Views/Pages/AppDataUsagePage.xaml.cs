@@ -21,7 +21,7 @@ namespace SpeedMonitor.Views.Pages;
 public partial class AppDataUsagePage : UserControl, IPageLifecycle
 {
     private IMainWindowHost? _host;
-    private IAppUsageService? _appUsageEngine;
+    private IAppUsageService? _appUsageService;
     private IHistoryRepository? _historyRepo;
     private ILogService? _log;
     private AppNetworkUsageModel? _selectedHistoryApp;
@@ -47,7 +47,7 @@ public partial class AppDataUsagePage : UserControl, IPageLifecycle
     public void Initialize(IMainWindowHost host, IAppUsageService appUsageService, IHistoryRepository historyRepo, ILogService log)
     {
         _host = host;
-        _appUsageEngine = appUsageService;
+        _appUsageService = appUsageService;
         _historyRepo = historyRepo;
         _log = log;
 
@@ -77,7 +77,7 @@ public partial class AppDataUsagePage : UserControl, IPageLifecycle
 
         // Live samples only trigger a redraw in Current Session mode (index 3) while the page is
         // visible. The other timeframes come from the cache or the explicit Refresh path.
-        if (ComboUsageTimeframe?.SelectedIndex != 3)
+        if (ComboUsageTimeframe?.SelectedIndex != (int)UsageTimeframe.Session)
         {
             return;
         }
@@ -126,13 +126,13 @@ public partial class AppDataUsagePage : UserControl, IPageLifecycle
     private void BtnRefreshAppUsage_Click(object sender, RoutedEventArgs e)
     {
         // User-initiated: bypass cache and go through the shimmer flow
-        _appUsageEngine?.InvalidateCache();
+        _appUsageService?.InvalidateCache();
         RefreshAppUsageTable(forceRefresh: true);
     }
 
     public async void RefreshAppUsageTable(bool forceRefresh = false)
     {
-        if (_appUsageEngine == null || GridAppUsage == null || ComboUsageTimeframe == null || ComboUsageSort == null)
+        if (_appUsageService == null || GridAppUsage == null || ComboUsageTimeframe == null || ComboUsageSort == null)
         {
             return;
         }
@@ -144,7 +144,7 @@ public partial class AppDataUsagePage : UserControl, IPageLifecycle
 
         // Only show shimmer on explicit refresh;
         // automatic cache hits paint the table directly with no shimmer.
-        var needsShimmer = forceRefresh || !_appUsageEngine.HasCachedData(timeframe);
+        var needsShimmer = forceRefresh || !_appUsageService.HasCachedData(timeframe);
         if (needsShimmer)
         {
             if (PanelUsageShimmer != null)
@@ -165,7 +165,7 @@ public partial class AppDataUsagePage : UserControl, IPageLifecycle
         {
             // Sorting is done here rather than by the service, so changing the sort combo reorders
             // the same result set.
-            var (apps, summary) = await _appUsageEngine.GetAppUsageDataAsync(timeframe, searchQuery, forceRefresh);
+            var (apps, summary) = await _appUsageService.GetAppUsageDataAsync(timeframe, searchQuery, forceRefresh);
 
             // Sort by active dropdown mode
             var sortMode = ComboUsageSort.SelectedIndex;
@@ -451,7 +451,7 @@ public partial class AppDataUsagePage : UserControl, IPageLifecycle
 
     private async Task LoadAppHistoryDetailsAsync(AppNetworkUsageModel app)
     {
-        if (app == null || _appUsageEngine == null)
+        if (app == null || _appUsageService == null)
         {
             return;
         }
@@ -467,18 +467,18 @@ public partial class AppDataUsagePage : UserControl, IPageLifecycle
             var modalTimeframeIndex = ComboModalAppTimeframe?.SelectedIndex ?? 0;
             // The modal combo has no Current Session entry, so its index is mapped explicitly. Any
             // other index falls back to Today.
-            var timeframe = (UsageTimeframe)(modalTimeframeIndex switch
+            var timeframe = modalTimeframeIndex switch
             {
-                1 => (int)UsageTimeframe.Last7Days,
-                2 => (int)UsageTimeframe.Last30Days,
-                _ => (int)UsageTimeframe.Today
-            });
+                1 => UsageTimeframe.Last7Days,
+                2 => UsageTimeframe.Last30Days,
+                _ => UsageTimeframe.Today
+            };
 
             // Query timeline engine — graceful fallback if it fails
             AppUsageHistoryDetailModel detail;
             try
             {
-                detail = await _appUsageEngine.GetAppUsageHistoryDetailAsync(app, timeframe);
+                detail = await _appUsageService.GetAppUsageHistoryDetailAsync(app, timeframe);
             }
             catch (Exception ex)
             {
@@ -735,25 +735,25 @@ public partial class AppDataUsagePage : UserControl, IPageLifecycle
                 barGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(Math.Max(0.1, ulHeight), GridUnitType.Star) });
 
                 // Violet (RX Download)
-                var dlBrush = new Border
+                var dlBand = new Border
                 {
                     Background = new SolidColorBrush(Color.FromRgb(168, 85, 247)),
                     CornerRadius = new CornerRadius(2, 2, 0, 0)
                 };
-                Grid.SetRow(dlBrush, 0);
+                Grid.SetRow(dlBand, 0);
 
                 // Blue (TX Upload) — thin base band
-                var ulBrush = new Border
+                var ulBand = new Border
                 {
                     Background = new SolidColorBrush(Color.FromRgb(56, 189, 248)),
                     CornerRadius = ulHeight > 0.5
                         ? new CornerRadius(0, 0, 2, 2)
                         : new CornerRadius(2)
                 };
-                Grid.SetRow(ulBrush, 1);
+                Grid.SetRow(ulBand, 1);
 
-                barGrid.Children.Add(dlBrush);
-                barGrid.Children.Add(ulBrush);
+                barGrid.Children.Add(dlBand);
+                barGrid.Children.Add(ulBand);
             }
             else
             {

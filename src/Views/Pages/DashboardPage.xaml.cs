@@ -645,8 +645,7 @@ namespace SpeedMonitor.Views.Pages
             if (dlList.Count < 2 || ulList.Count < 2) return;
 
             // Scale dynamically to the highest download or upload speed to prevent spikes from clipping
-            double historicalPeakKb = Math.Max(Math.Max(dlList.Max(), ulList.Max()), 1280);
-            double targetPeakKb = historicalPeakKb;
+            double targetPeakKb = Math.Max(Math.Max(dlList.Max(), ulList.Max()), 1280);
             // The history is stored in KB/s, but FormatHelper expects bytes per second. For
             // example, the 1280 KB/s floor becomes 1,310,720 B/s for the top label.
             double peakBytesPerSec = targetPeakKb * 1024.0;
@@ -921,23 +920,23 @@ namespace SpeedMonitor.Views.Pages
                 grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
 
-                // Globe icon with blue tint
-                var globeBorder = new System.Windows.Controls.Border
+                // Server icon with blue tint
+                var serverBorder = new System.Windows.Controls.Border
                 {
                     Width = 20, Height = 20, CornerRadius = new System.Windows.CornerRadius(4),
                     Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(25, 0, 132, 255)),
                     Margin = new System.Windows.Thickness(0, 0, 8, 0),
                     VerticalAlignment = System.Windows.VerticalAlignment.Center
                 };
-                var globeIcon = new System.Windows.Shapes.Path
+                var serverIcon = new System.Windows.Shapes.Path
                 {
                     Data = System.Windows.Media.Geometry.Parse("M1,2 H11 V5 H1 Z M1,7 H11 V10 H1 Z M3,3.5 A0.5,0.5 0 1,1 2,3.5 A0.5,0.5 0 1,1 3,3.5 M3,8.5 A0.5,0.5 0 1,1 2,8.5 A0.5,0.5 0 1,1 3,8.5"),
                     Fill = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 132, 255)), Width = 10, Height = 10, Stretch = System.Windows.Media.Stretch.Uniform,
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center
                 };
-                globeBorder.Child = globeIcon;
-                Grid.SetColumn(globeBorder, 0);
-                grid.Children.Add(globeBorder);
+                serverBorder.Child = serverIcon;
+                Grid.SetColumn(serverBorder, 0);
+                grid.Children.Add(serverBorder);
 
                 var nameText = new TextBlock
                 {

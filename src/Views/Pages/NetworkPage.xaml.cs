@@ -141,8 +141,8 @@ namespace SpeedMonitor.Views.Pages
                 // win.
                 if (connType.Equals("Ethernet", StringComparison.OrdinalIgnoreCase))
                 {
-                    bool isWifiActiveStatically = details.IsConnected && !string.IsNullOrWhiteSpace(details.Ssid);
-                    if (!isWifiActiveStatically)
+                    bool isWifiConnected = details.IsConnected && !string.IsNullOrWhiteSpace(details.Ssid);
+                    if (!isWifiConnected)
                     {
                         // activeIface cannot be null here, because connType is "Ethernet" only
                         // when an interface was found. Otherwise it would be "Disconnected".

@@ -140,8 +140,8 @@ namespace SpeedMonitor.Views.Pages
                 {
                     try
                     {
-                        using var cts1 = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(3.5));
-                        var json = await _ispHttpClient.GetStringAsync("https://ipwho.is/", cts1.Token);
+                        using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(3.5));
+                        var json = await _ispHttpClient.GetStringAsync("https://ipwho.is/", cts.Token);
                         using var doc = System.Text.Json.JsonDocument.Parse(json);
                         var root = doc.RootElement;
                         // This response reports failure through a "success" flag rather than the
@@ -169,8 +169,8 @@ namespace SpeedMonitor.Views.Pages
                     {
                         try
                         {
-                            using var cts1 = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(3.5));
-                            var json = await _ispHttpClient.GetStringAsync("https://api.ip.sb/geoip", cts1.Token);
+                            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(3.5));
+                            var json = await _ispHttpClient.GetStringAsync("https://api.ip.sb/geoip", cts.Token);
                             using var doc = System.Text.Json.JsonDocument.Parse(json);
                             var root = doc.RootElement;
                             publicIp = root.TryGetProperty("ip", out var ipProp) ? (ipProp.GetString() ?? "") : "";
@@ -187,8 +187,8 @@ namespace SpeedMonitor.Views.Pages
                     {
                         try
                         {
-                            using var cts1 = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(3.5));
-                            var text = await _ispHttpClient.GetStringAsync("https://1.1.1.1/cdn-cgi/trace", cts1.Token);
+                            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(3.5));
+                            var text = await _ispHttpClient.GetStringAsync("https://1.1.1.1/cdn-cgi/trace", cts.Token);
                             var lines = text.Split('\n');
                             foreach (var line in lines)
                             {
@@ -685,12 +685,12 @@ namespace SpeedMonitor.Views.Pages
                     return NetworkSpeedMonitorEngine.GetConnectionType(activeInterface);
                 }
 
-                var wConnType = NetworkMonitorService.Instance?.Data?.ConnectionType;
-                if (!string.IsNullOrWhiteSpace(wConnType) &&
-                    !wConnType.Equals("Auto-Detect", StringComparison.OrdinalIgnoreCase) &&
-                    !wConnType.Equals("Disconnected", StringComparison.OrdinalIgnoreCase))
+                var widgetConnType = NetworkMonitorService.Instance?.Data?.ConnectionType;
+                if (!string.IsNullOrWhiteSpace(widgetConnType) &&
+                    !widgetConnType.Equals("Auto-Detect", StringComparison.OrdinalIgnoreCase) &&
+                    !widgetConnType.Equals("Disconnected", StringComparison.OrdinalIgnoreCase))
                 {
-                    return wConnType;
+                    return widgetConnType;
                 }
             }
             catch
