@@ -13,7 +13,7 @@ namespace SpeedMonitor.Views {
     /// <summary>
     /// StartupWindow
     /// </summary>
-    public partial class StartupWindow : System.Windows.Window {
+    public partial class StartupWindow : Window {
         
         /// <summary>
         /// Shared with the caller: every change made here lands on the same object that Completed

@@ -19,7 +19,7 @@ namespace SpeedMonitor.Views
         private readonly NotificationDto _notification;
         private readonly Action<NotificationDto> _onOpenAction;
         private readonly Action<NotificationDto> _onDismissAction;
-        private readonly System.Windows.Threading.DispatcherTimer _autoCloseTimer;
+        private readonly DispatcherTimer _autoCloseTimer;
         private bool _isClosing = false;
 
         public ToastAlertWindow(NotificationDto notification, Action<NotificationDto> onOpenAction = null, Action<NotificationDto> onDismissAction = null, string cachedBannerPath = null)
@@ -57,7 +57,7 @@ namespace SpeedMonitor.Views
             this.Loaded += ToastAlertWindow_Loaded;
 
             // Auto-close timer (fallback if user doesn't interact)
-            _autoCloseTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(12) };
+            _autoCloseTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(12) };
             // Stopped first so a second tick cannot fire while the fade-out runs.
             _autoCloseTimer.Tick += (s, e) =>
             {
@@ -82,11 +82,11 @@ namespace SpeedMonitor.Views
             {
                 try
                 {
-                    var bmp = new System.Windows.Media.Imaging.BitmapImage();
+                    var bmp = new BitmapImage();
                     bmp.BeginInit();
                     // OnLoad reads the whole file at EndInit, so the cached banner file is not
                     // held open after loading.
-                    bmp.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                    bmp.CacheOption = BitmapCacheOption.OnLoad;
                     bmp.UriSource = new Uri(Path.GetFullPath(bannerPath), UriKind.Absolute);
                     bmp.EndInit();
                     // Frozen so the bitmap can be used after the awaited lookup regardless of
@@ -114,7 +114,7 @@ namespace SpeedMonitor.Views
                 // Positioned here, not in the constructor, because ActualHeight is only known
                 // after SizeToContent layout; e.g. a 1080-high work area and a 200-high toast
                 // gives Top 864.
-                var workArea = System.Windows.SystemParameters.WorkArea;
+                var workArea = SystemParameters.WorkArea;
                 this.Left = workArea.Right - this.ActualWidth - 16;
                 this.Top = workArea.Bottom - this.ActualHeight - 16;
 

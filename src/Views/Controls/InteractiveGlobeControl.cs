@@ -196,18 +196,18 @@ namespace SpeedMonitor.Views.Controls
                 RadiusX = 0.56,
                 RadiusY = 0.56
             };
-            bgBrush.GradientStops.Add(new GradientStop(System.Windows.Media.Color.FromRgb(0, 115, 235), 0.0));
-            bgBrush.GradientStops.Add(new GradientStop(System.Windows.Media.Color.FromRgb(0, 56, 165), 0.6));
-            bgBrush.GradientStops.Add(new GradientStop(System.Windows.Media.Color.FromRgb(0, 24, 90), 1.0));
+            bgBrush.GradientStops.Add(new GradientStop(Color.FromRgb(0, 115, 235), 0.0));
+            bgBrush.GradientStops.Add(new GradientStop(Color.FromRgb(0, 56, 165), 0.6));
+            bgBrush.GradientStops.Add(new GradientStop(Color.FromRgb(0, 24, 90), 1.0));
             // Freezing makes the shared static brushes and pens read-only, so every instance of
             // the control can use them.
             bgBrush.Freeze();
             _spaceCoreBrush = bgBrush;
 
-            _rimPen = new Pen(new SolidColorBrush(System.Windows.Media.Color.FromArgb(240, 56, 189, 248)), 1.6);
+            _rimPen = new Pen(new SolidColorBrush(Color.FromArgb(240, 56, 189, 248)), 1.6);
             _rimPen.Freeze();
 
-            _graticulePen = new Pen(new SolidColorBrush(System.Windows.Media.Color.FromArgb(80, 56, 189, 248)), 0.95) { DashStyle = new DashStyle(new double[] { 2, 4 }, 0) };
+            _graticulePen = new Pen(new SolidColorBrush(Color.FromArgb(80, 56, 189, 248)), 0.95) { DashStyle = new DashStyle(new double[] { 2, 4 }, 0) };
             _graticulePen.Freeze();
 
             // Eight frozen brushes stand in for a continuous depth shade, so no brush is allocated
@@ -224,31 +224,31 @@ namespace SpeedMonitor.Views.Controls
                 byte g = (byte)(211 + 40 * depthNorm);
                 byte b = (byte)(238 + 17 * depthNorm);
 
-                var brush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(alpha, r, g, b));
+                var brush = new SolidColorBrush(Color.FromArgb(alpha, r, g, b));
                 brush.Freeze();
                 _depthBrushes[i] = brush;
             }
 
-            _flightArcPen = new Pen(new SolidColorBrush(System.Windows.Media.Color.FromArgb(210, 255, 255, 255)), 1.3) { DashStyle = new DashStyle(new double[] { 3, 3 }, 0) };
+            _flightArcPen = new Pen(new SolidColorBrush(Color.FromArgb(210, 255, 255, 255)), 1.3) { DashStyle = new DashStyle(new double[] { 3, 3 }, 0) };
             _flightArcPen.Freeze();
 
-            _packetBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 255, 255));
+            _packetBrush = new SolidColorBrush(Color.FromRgb(255, 255, 255));
             _packetBrush.Freeze();
 
-            _beaconWavePen = new Pen(new SolidColorBrush(System.Windows.Media.Color.FromArgb(220, 0, 229, 255)), 1.5);
+            _beaconWavePen = new Pen(new SolidColorBrush(Color.FromArgb(220, 0, 229, 255)), 1.5);
             _beaconWavePen.Freeze();
 
-            _pinOuterBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(140, 0, 132, 255));
+            _pinOuterBrush = new SolidColorBrush(Color.FromArgb(140, 0, 132, 255));
             _pinOuterBrush.Freeze();
 
-            _pinCoreBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 132, 255));
+            _pinCoreBrush = new SolidColorBrush(Color.FromRgb(0, 132, 255));
             _pinCoreBrush.Freeze();
         }
 
         public InteractiveGlobeControl()
         {
             ClipToBounds = false;
-            Cursor = System.Windows.Input.Cursors.Hand;
+            Cursor = Cursors.Hand;
 
             // Shared background tick dispatcher
             _renderTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(33) };
@@ -510,7 +510,7 @@ namespace SpeedMonitor.Views.Controls
                 byte alpha = (byte)(30 * (1 - (i - 1) / 6.0f));
                 // These pens are built on every frame because each ring has its own alpha, unlike
                 // the cached static pens.
-                var auraPen = new Pen(new SolidColorBrush(System.Windows.Media.Color.FromArgb(alpha, 0, 180, 255)), 2.2);
+                var auraPen = new Pen(new SolidColorBrush(Color.FromArgb(alpha, 0, 180, 255)), 2.2);
                 dc.DrawEllipse(null, auraPen, new Point(cx, cy), glowR, glowR);
             }
 
@@ -726,7 +726,7 @@ namespace SpeedMonitor.Views.Controls
                 byte pulseAlpha = (byte)(210 * (1.0f - pulseNorm));
 
                 // This pen is built on every frame because its alpha follows the pulse phase.
-                var beaconPen = new Pen(new SolidColorBrush(System.Windows.Media.Color.FromArgb(pulseAlpha, 0, 229, 255)), 1.4);
+                var beaconPen = new Pen(new SolidColorBrush(Color.FromArgb(pulseAlpha, 0, 229, 255)), 1.4);
                 dc.DrawEllipse(null, beaconPen, new Point(screenX, screenY), pulseRadius, pulseRadius);
 
                 // Pin Hub (using cached brushes)

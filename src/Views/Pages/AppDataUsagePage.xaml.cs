@@ -256,10 +256,10 @@ public partial class AppDataUsagePage : UserControl, IPageLifecycle
             return null;
         }
 
-        var childCount = System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent);
+        var childCount = VisualTreeHelper.GetChildrenCount(parent);
         for (var i = 0; i < childCount; i++)
         {
-            var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+            var child = VisualTreeHelper.GetChild(parent, i);
             if (child is T typedChild)
             {
                 return typedChild;

@@ -225,9 +225,9 @@ namespace SpeedMonitor.Views.Pages
                 TxtCopyButtonLabel.Text = "Copied!";
                 // The label reverts after two seconds on a pool thread; Dispatcher.Invoke is
                 // needed because the TextBlock belongs to the UI thread.
-                _ = System.Threading.Tasks.Task.Run(async () =>
+                _ = Task.Run(async () =>
                 {
-                    await System.Threading.Tasks.Task.Delay(2000);
+                    await Task.Delay(2000);
                     Dispatcher.Invoke(() => TxtCopyButtonLabel.Text = "Copy ID");
                 });
             }

@@ -49,7 +49,7 @@ namespace SpeedMonitor.Views.Pages
         private double _smoothedCpu = 24.0;
         private double _smoothedRam = 83.0;
 
-        private SpeedMonitor.Helpers.SpeedUnit _activeSpeedUnit = SpeedMonitor.Helpers.SpeedUnit.Megabytes;
+        private SpeedUnit _activeSpeedUnit = SpeedUnit.Megabytes;
 
         private bool _locationDetected = false;
         private bool _dataUsageLoaded = false;
@@ -453,13 +453,13 @@ namespace SpeedMonitor.Views.Pages
                     Duration = TimeSpan.FromMilliseconds(1200),
                     EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
                 };
-                FlushIconRotate.BeginAnimation(System.Windows.Media.RotateTransform.AngleProperty, rotationAnim);
+                FlushIconRotate.BeginAnimation(RotateTransform.AngleProperty, rotationAnim);
 
                 // 2. Casual initial status flush prompt
                 TxtFlushStatus.Text = "Flushing DNS resolver cache and network sockets...";
                 BorderDashFlushStatus.Visibility = Visibility.Visible;
                 var fadeIn = new System.Windows.Media.Animation.DoubleAnimation { From = 0, To = 1, Duration = TimeSpan.FromMilliseconds(250) };
-                BorderDashFlushStatus.BeginAnimation(System.Windows.UIElement.OpacityProperty, fadeIn);
+                BorderDashFlushStatus.BeginAnimation(UIElement.OpacityProperty, fadeIn);
 
                 // Both flushes run off the UI thread. The P/Invoke result and any exceptions are
                 // ignored, and ipconfig is given up to 1.5 s before the task returns without
@@ -492,7 +492,7 @@ namespace SpeedMonitor.Views.Pages
                     BorderDashFlushStatus.Visibility = Visibility.Collapsed;
                     BtnFlushCache.IsEnabled = true;
                 };
-                BorderDashFlushStatus.BeginAnimation(System.Windows.UIElement.OpacityProperty, fadeOut);
+                BorderDashFlushStatus.BeginAnimation(UIElement.OpacityProperty, fadeOut);
             }
             catch
             {
@@ -760,9 +760,9 @@ namespace SpeedMonitor.Views.Pages
         /// <summary>
         /// Helper method to construct a smooth PCHIP interpolating StreamGeometry path.
         /// </summary>
-        private static System.Windows.Media.Geometry BuildMonotoneWaveGeometry(List<Point> pts, double width, double height, bool isArea)
+        private static Geometry BuildMonotoneWaveGeometry(List<Point> pts, double width, double height, bool isArea)
         {
-            var geo = new System.Windows.Media.StreamGeometry();
+            var geo = new StreamGeometry();
             using (var ctx = geo.Open())
             {
                 if (isArea)
@@ -881,7 +881,7 @@ namespace SpeedMonitor.Views.Pages
             // entries.
             double gapLength = Math.Max(0.01, circumference - fillLength);
 
-            arc.StrokeDashArray = new System.Windows.Media.DoubleCollection { fillLength, gapLength };
+            arc.StrokeDashArray = new DoubleCollection { fillLength, gapLength };
         }
 
         private void BtnStartSpeedTest_Click(object sender, RoutedEventArgs e)
@@ -892,16 +892,16 @@ namespace SpeedMonitor.Views.Pages
         private void BtnSelectServer_Click(object sender, RoutedEventArgs e)
         {
             bool isLight = !ThemeManager.IsDarkTheme;
-            var menuBg = isLight ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 255, 255)) : new SolidColorBrush(System.Windows.Media.Color.FromRgb(15, 23, 38));
-            var menuBorder = isLight ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(226, 232, 240)) : new SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 39, 60));
-            var menuText = isLight ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(15, 23, 42)) : new SolidColorBrush(System.Windows.Media.Color.FromRgb(240, 244, 248));
+            var menuBg = isLight ? new SolidColorBrush(Color.FromRgb(255, 255, 255)) : new SolidColorBrush(Color.FromRgb(15, 23, 38));
+            var menuBorder = isLight ? new SolidColorBrush(Color.FromRgb(226, 232, 240)) : new SolidColorBrush(Color.FromRgb(28, 39, 60));
+            var menuText = isLight ? new SolidColorBrush(Color.FromRgb(15, 23, 42)) : new SolidColorBrush(Color.FromRgb(240, 244, 248));
 
             var contextMenu = new ContextMenu
             {
                 Background = menuBg,
                 BorderBrush = menuBorder,
-                BorderThickness = new System.Windows.Thickness(1.2),
-                Padding = new System.Windows.Thickness(4)
+                BorderThickness = new Thickness(1.2),
+                Padding = new Thickness(4)
             };
 
             var servers = new[]
@@ -916,23 +916,23 @@ namespace SpeedMonitor.Views.Pages
             foreach (var (name, ping, tag) in servers)
             {
                 var grid = new Grid { MinWidth = 270, Height = 28 };
-                grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
-                grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
                 // Server icon with blue tint
-                var serverBorder = new System.Windows.Controls.Border
+                var serverBorder = new Border
                 {
-                    Width = 20, Height = 20, CornerRadius = new System.Windows.CornerRadius(4),
-                    Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(25, 0, 132, 255)),
-                    Margin = new System.Windows.Thickness(0, 0, 8, 0),
-                    VerticalAlignment = System.Windows.VerticalAlignment.Center
+                    Width = 20, Height = 20, CornerRadius = new CornerRadius(4),
+                    Background = new SolidColorBrush(Color.FromArgb(25, 0, 132, 255)),
+                    Margin = new Thickness(0, 0, 8, 0),
+                    VerticalAlignment = VerticalAlignment.Center
                 };
                 var serverIcon = new System.Windows.Shapes.Path
                 {
-                    Data = System.Windows.Media.Geometry.Parse("M1,2 H11 V5 H1 Z M1,7 H11 V10 H1 Z M3,3.5 A0.5,0.5 0 1,1 2,3.5 A0.5,0.5 0 1,1 3,3.5 M3,8.5 A0.5,0.5 0 1,1 2,8.5 A0.5,0.5 0 1,1 3,8.5"),
-                    Fill = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 132, 255)), Width = 10, Height = 10, Stretch = System.Windows.Media.Stretch.Uniform,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center
+                    Data = Geometry.Parse("M1,2 H11 V5 H1 Z M1,7 H11 V10 H1 Z M3,3.5 A0.5,0.5 0 1,1 2,3.5 A0.5,0.5 0 1,1 3,3.5 M3,8.5 A0.5,0.5 0 1,1 2,8.5 A0.5,0.5 0 1,1 3,8.5"),
+                    Fill = new SolidColorBrush(Color.FromRgb(0, 132, 255)), Width = 10, Height = 10, Stretch = Stretch.Uniform,
+                    HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
                 };
                 serverBorder.Child = serverIcon;
                 Grid.SetColumn(serverBorder, 0);
@@ -942,27 +942,27 @@ namespace SpeedMonitor.Views.Pages
                 {
                     Text = name,
                     FontSize = 11.0,
-                    FontWeight = System.Windows.FontWeights.SemiBold,
+                    FontWeight = FontWeights.SemiBold,
                     Foreground = menuText,
-                    VerticalAlignment = System.Windows.VerticalAlignment.Center
+                    VerticalAlignment = VerticalAlignment.Center
                 };
                 Grid.SetColumn(nameText, 1);
                 grid.Children.Add(nameText);
 
-                var tagBorder = new System.Windows.Controls.Border
+                var tagBorder = new Border
                 {
-                    Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(30, 56, 189, 248)),
-                    CornerRadius = new System.Windows.CornerRadius(4),
-                    Padding = new System.Windows.Thickness(6, 2, 6, 2),
-                    VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                    Margin = new System.Windows.Thickness(8, 0, 0, 0)
+                    Background = new SolidColorBrush(Color.FromArgb(30, 56, 189, 248)),
+                    CornerRadius = new CornerRadius(4),
+                    Padding = new Thickness(6, 2, 6, 2),
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Margin = new Thickness(8, 0, 0, 0)
                 };
                 var tagValText = new TextBlock
                 {
                     Text = $"{ping} • {tag}",
                     FontSize = 9.5,
-                    FontWeight = System.Windows.FontWeights.Bold,
-                    Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(56, 189, 248))
+                    FontWeight = FontWeights.Bold,
+                    Foreground = new SolidColorBrush(Color.FromRgb(56, 189, 248))
                 };
                 tagBorder.Child = tagValText;
                 Grid.SetColumn(tagBorder, 2);
@@ -971,8 +971,8 @@ namespace SpeedMonitor.Views.Pages
                 var item = new MenuItem
                 {
                     Header = grid,
-                    Padding = new System.Windows.Thickness(6, 3, 6, 3),
-                    Background = System.Windows.Media.Brushes.Transparent,
+                    Padding = new Thickness(6, 3, 6, 3),
+                    Background = Brushes.Transparent,
                     Cursor = System.Windows.Input.Cursors.Hand
                 };
                 // The selected label shows only the first word of the entry name, as split on
@@ -1032,7 +1032,7 @@ namespace SpeedMonitor.Views.Pages
 
                                 if (PathDashAdapterIcon != null)
                                 {
-                                    PathDashAdapterIcon.Data = isWifi ? System.Windows.Media.Geometry.Parse("M12,4C7.31,4 3.07,5.9 0,8.98L12,21L24,8.98C20.93,5.9 16.69,4 12,4M12,6C15.86,6 19.39,7.5 22.06,10.03L12,20.14L1.94,10.03C4.61,7.5 8.14,6 12,6Z") : System.Windows.Media.Geometry.Parse("M4,2H20A2,2 0 0,1 22,4V16A2,2 0 0,1 20,18H16V20H18V22H6V20H8V18H4A2,2 0 0,1 2,16V4A2,2 0 0,1 4,2M4,4V16H20V4H4M7,7H9V9H7V7M11,7H13V9H11V7M15,7H17V9H15V7Z");
+                                    PathDashAdapterIcon.Data = isWifi ? Geometry.Parse("M12,4C7.31,4 3.07,5.9 0,8.98L12,21L24,8.98C20.93,5.9 16.69,4 12,4M12,6C15.86,6 19.39,7.5 22.06,10.03L12,20.14L1.94,10.03C4.61,7.5 8.14,6 12,6Z") : Geometry.Parse("M4,2H20A2,2 0 0,1 22,4V16A2,2 0 0,1 20,18H16V20H18V22H6V20H8V18H4A2,2 0 0,1 2,16V4A2,2 0 0,1 4,2M4,4V16H20V4H4M7,7H9V9H7V7M11,7H13V9H11V7M15,7H17V9H15V7Z");
                                 }
                             });
                         }
@@ -1246,27 +1246,27 @@ namespace SpeedMonitor.Views.Pages
                 // Reset all filter buttons to transparent
                 if (BtnFilter1Min != null)
                 {
-                    BtnFilter1Min.Background = System.Windows.Media.Brushes.Transparent;
-                    BtnFilter1Min.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(148, 163, 184));
-                    BtnFilter1Min.FontWeight = System.Windows.FontWeights.SemiBold;
+                    BtnFilter1Min.Background = Brushes.Transparent;
+                    BtnFilter1Min.Foreground = new SolidColorBrush(Color.FromRgb(148, 163, 184));
+                    BtnFilter1Min.FontWeight = FontWeights.SemiBold;
                 }
                 if (BtnFilter5Min != null)
                 {
-                    BtnFilter5Min.Background = System.Windows.Media.Brushes.Transparent;
-                    BtnFilter5Min.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(148, 163, 184));
-                    BtnFilter5Min.FontWeight = System.Windows.FontWeights.SemiBold;
+                    BtnFilter5Min.Background = Brushes.Transparent;
+                    BtnFilter5Min.Foreground = new SolidColorBrush(Color.FromRgb(148, 163, 184));
+                    BtnFilter5Min.FontWeight = FontWeights.SemiBold;
                 }
                 if (BtnFilter1Hour != null)
                 {
-                    BtnFilter1Hour.Background = System.Windows.Media.Brushes.Transparent;
-                    BtnFilter1Hour.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(148, 163, 184));
-                    BtnFilter1Hour.FontWeight = System.Windows.FontWeights.SemiBold;
+                    BtnFilter1Hour.Background = Brushes.Transparent;
+                    BtnFilter1Hour.Foreground = new SolidColorBrush(Color.FromRgb(148, 163, 184));
+                    BtnFilter1Hour.FontWeight = FontWeights.SemiBold;
                 }
 
                 // Set active filter button to dark blue
-                btn.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(2, 132, 199));
-                btn.Foreground = System.Windows.Media.Brushes.White;
-                btn.FontWeight = System.Windows.FontWeights.Bold;
+                btn.Background = new SolidColorBrush(Color.FromRgb(2, 132, 199));
+                btn.Foreground = Brushes.White;
+                btn.FontWeight = FontWeights.Bold;
 
                 // Update bottom horizontal scale text
                 if (timeTag == "1Min")

@@ -12,7 +12,7 @@ using SpeedMonitor.Models;
 
 namespace SpeedMonitor.Views.Pages
 {
-    public partial class NetworkPage : System.Windows.Controls.UserControl, IPageLifecycle
+    public partial class NetworkPage : UserControl, IPageLifecycle
     {
         private readonly WifiManagerEngine _wifiEngine = new WifiManagerEngine();
         private IMainWindowHost? _host;
@@ -173,7 +173,7 @@ namespace SpeedMonitor.Views.Pages
                         if (TxtActiveNetProtocol != null) TxtActiveNetProtocol.Text = "IEEE 802.3 Ethernet";
                         if (TxtActiveNetController != null) TxtActiveNetController.Text = activeIface.Description;
 
-                        if (DotActiveNetStatus != null) DotActiveNetStatus.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(56, 189, 248));
+                        if (DotActiveNetStatus != null) DotActiveNetStatus.Fill = new SolidColorBrush(Color.FromRgb(56, 189, 248));
 
                         if (TxtActiveNetDriver != null) TxtActiveNetDriver.Text = activeIface.Description;
                         if (TxtActiveNetDriverVendor != null) TxtActiveNetDriverVendor.Text = "Network Interface";
@@ -216,7 +216,7 @@ namespace SpeedMonitor.Views.Pages
                     if (TxtActiveNetProtocol != null) TxtActiveNetProtocol.Text = details.ProtocolDisplay + " • " + details.Cipher;
                     if (TxtActiveNetController != null) TxtActiveNetController.Text = string.IsNullOrEmpty(details.AdapterDescription) ? details.InterfaceName : details.AdapterDescription;
 
-                    if (DotActiveNetStatus != null) DotActiveNetStatus.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(56, 189, 248));
+                    if (DotActiveNetStatus != null) DotActiveNetStatus.Fill = new SolidColorBrush(Color.FromRgb(56, 189, 248));
 
                     if (TxtActiveNetDriver != null) TxtActiveNetDriver.Text = details.DriverName;
                     if (TxtActiveNetDriverVendor != null) TxtActiveNetDriverVendor.Text = "Vendor: " + details.DriverVendor;
@@ -241,14 +241,14 @@ namespace SpeedMonitor.Views.Pages
                         if (TxtActiveNetType != null) TxtActiveNetType.Text = "Wi-Fi (" + connectedNet.Authentication + ")";
                         if (TxtActiveNetSignal != null) TxtActiveNetSignal.Text = connectedNet.FormattedSignal;
                         if (TxtActiveNetProtocol != null) TxtActiveNetProtocol.Text = connectedNet.ProtocolDisplay;
-                        if (DotActiveNetStatus != null) DotActiveNetStatus.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(56, 189, 248));
+                        if (DotActiveNetStatus != null) DotActiveNetStatus.Fill = new SolidColorBrush(Color.FromRgb(56, 189, 248));
                     }
                     else
                     {
                         if (TxtActiveNetName != null) TxtActiveNetName.Text = "No Active Connection";
                         if (TxtActiveNetType != null) TxtActiveNetType.Text = "Disconnected";
                         if (TxtActiveNetSignal != null) TxtActiveNetSignal.Text = "No Signal";
-                        if (DotActiveNetStatus != null) DotActiveNetStatus.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(239, 68, 68));
+                        if (DotActiveNetStatus != null) DotActiveNetStatus.Fill = new SolidColorBrush(Color.FromRgb(239, 68, 68));
 
                         // The action buttons are hidden only when no connection is found at all.
                         // The scan-only branch above leaves them as they were.
@@ -516,7 +516,7 @@ namespace SpeedMonitor.Views.Pages
                 // case.
                 if (!string.IsNullOrEmpty(textToCopy) && textToCopy != "--" && textToCopy != "(Open / No Password)")
                 {
-                    System.Windows.Clipboard.SetText(textToCopy);
+                    Clipboard.SetText(textToCopy);
                 }
 
                 if (BtnModalCopyPassword != null)

@@ -411,7 +411,7 @@ namespace SpeedMonitor.Views.Pages
                 {
                     Text = "CPU workload is normal across all processes.",
                     FontSize = 12,
-                    Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(100, 116, 139))
+                    Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139))
                 };
                 ContainerTopCpuApps.Children.Add(_topCpuEmptyMsg);
 
@@ -428,7 +428,7 @@ namespace SpeedMonitor.Views.Pages
                 {
                     Text = "Memory allocation is balanced.",
                     FontSize = 12,
-                    Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(100, 116, 139))
+                    Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139))
                 };
                 ContainerTopRamApps.Children.Add(_topRamEmptyMsg);
 
@@ -710,7 +710,7 @@ namespace SpeedMonitor.Views.Pages
             {
                 try
                 {
-                    System.Windows.Clipboard.SetText(item.Name);
+                    Clipboard.SetText(item.Name);
                 }
                 catch { }
             }
@@ -754,7 +754,7 @@ namespace SpeedMonitor.Views.Pages
                 Root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 Root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(isCpu ? 55 : 70) });
 
-                var namePanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+                var namePanel = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 Icon = new Image { Width = 16, Height = 16, Margin = new Thickness(0, 0, 6, 0) };
                 namePanel.Children.Add(Icon);
 
@@ -767,14 +767,14 @@ namespace SpeedMonitor.Views.Pages
                 var trackBar = new Border { Height = 9, CornerRadius = new CornerRadius(4.5), Margin = new Thickness(8, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
                 trackBar.SetResourceReference(Border.BackgroundProperty, "ThemeControlBorder");
 
-                var fillBrush = new SolidColorBrush(isCpu ? System.Windows.Media.Color.FromRgb(56, 189, 248) : System.Windows.Media.Color.FromRgb(14, 165, 233));
+                var fillBrush = new SolidColorBrush(isCpu ? Color.FromRgb(56, 189, 248) : Color.FromRgb(14, 165, 233));
                 fillBrush.Freeze();
                 BarFill = new Border { Background = fillBrush, Height = 9, CornerRadius = new CornerRadius(4.5), HorizontalAlignment = HorizontalAlignment.Left };
                 trackBar.Child = BarFill;
 
                 Grid.SetColumn(trackBar, 1);
 
-                var valueBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(56, 189, 248));
+                var valueBrush = new SolidColorBrush(Color.FromRgb(56, 189, 248));
                 valueBrush.Freeze();
                 Value = new TextBlock { FontSize = 12.5, FontWeight = FontWeights.Bold, Foreground = valueBrush, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(Value, 2);

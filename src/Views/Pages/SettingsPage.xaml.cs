@@ -9,7 +9,7 @@ using SpeedMonitor.Services.Interfaces;
 
 namespace SpeedMonitor.Views.Pages;
 
-public partial class SettingsPage : System.Windows.Controls.UserControl, IPageLifecycle
+public partial class SettingsPage : UserControl, IPageLifecycle
 {
     private IMainWindowHost? _host;
     private IHistoryRepository? _historyRepo;
@@ -53,7 +53,7 @@ public partial class SettingsPage : System.Windows.Controls.UserControl, IPageLi
             string theme = !string.IsNullOrEmpty(settings.Theme) ? settings.Theme : ThemeManager.GetSavedTheme();
             if (Application.Current?.MainWindow != null)
             {
-                ThemeManager.ApplyTheme(theme, ((FrameworkElement)Application.Current.MainWindow).Resources);
+                ThemeManager.ApplyTheme(theme, Application.Current.MainWindow.Resources);
             }
             if (ComboTheme != null)
             {
@@ -175,7 +175,7 @@ public partial class SettingsPage : System.Windows.Controls.UserControl, IPageLi
         {
             if (Application.Current?.MainWindow != null)
             {
-                ThemeManager.ApplyTheme(theme, ((FrameworkElement)Application.Current.MainWindow).Resources);
+                ThemeManager.ApplyTheme(theme, Application.Current.MainWindow.Resources);
             }
             _currentSettings.Theme = theme;
         }
@@ -405,13 +405,13 @@ public partial class SettingsPage : System.Windows.Controls.UserControl, IPageLi
         // runs.
         if (TabBtnGeneral?.IsChecked == true)
         {
-            PnlGeneralSettings.Visibility = System.Windows.Visibility.Visible;
-            PnlWidgetSettings.Visibility = System.Windows.Visibility.Collapsed;
+            PnlGeneralSettings.Visibility = Visibility.Visible;
+            PnlWidgetSettings.Visibility = Visibility.Collapsed;
         }
         else if (TabBtnWidget?.IsChecked == true)
         {
-            PnlGeneralSettings.Visibility = System.Windows.Visibility.Collapsed;
-            PnlWidgetSettings.Visibility = System.Windows.Visibility.Visible;
+            PnlGeneralSettings.Visibility = Visibility.Collapsed;
+            PnlWidgetSettings.Visibility = Visibility.Visible;
         }
     }
 

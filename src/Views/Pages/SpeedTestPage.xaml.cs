@@ -115,7 +115,7 @@ namespace SpeedMonitor.Views.Pages
                 }
             }
         }
-        public async System.Threading.Tasks.Task DetectIspDetailsAsync(bool userInitiated = false)
+        public async Task DetectIspDetailsAsync(bool userInitiated = false)
         {
             // Re-entry guard. Navigation and the Detect button can both start detection. A second
             // call while one is running returns at once instead of racing the first over the same
@@ -136,11 +136,11 @@ namespace SpeedMonitor.Views.Pages
                 // only if the earlier one produced no IP. Each request gets its own 3.5 s token on
                 // top of the client's 6 s timeout, so the worst case is about 10.5 s before the
                 // offline state shows.
-                await System.Threading.Tasks.Task.Run(async () =>
+                await Task.Run(async () =>
                 {
                     try
                     {
-                        using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(3.5));
+                        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3.5));
                         var json = await _ispHttpClient.GetStringAsync("https://ipwho.is/", cts.Token);
                         using var doc = System.Text.Json.JsonDocument.Parse(json);
                         var root = doc.RootElement;
@@ -169,7 +169,7 @@ namespace SpeedMonitor.Views.Pages
                     {
                         try
                         {
-                            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(3.5));
+                            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3.5));
                             var json = await _ispHttpClient.GetStringAsync("https://api.ip.sb/geoip", cts.Token);
                             using var doc = System.Text.Json.JsonDocument.Parse(json);
                             var root = doc.RootElement;
@@ -187,7 +187,7 @@ namespace SpeedMonitor.Views.Pages
                     {
                         try
                         {
-                            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(3.5));
+                            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3.5));
                             var text = await _ispHttpClient.GetStringAsync("https://1.1.1.1/cdn-cgi/trace", cts.Token);
                             var lines = text.Split('\n');
                             foreach (var line in lines)
@@ -893,7 +893,7 @@ namespace SpeedMonitor.Views.Pages
             // Empty state: flat baseline
             if (samples == null || samples.Count == 0)
             {
-                var flat = new System.Windows.Media.StreamGeometry();
+                var flat = new StreamGeometry();
                 using (var fc = flat.Open())
                 {
                     // The empty state is an unfilled flat line at the baseline. The geometry is
@@ -913,7 +913,7 @@ namespace SpeedMonitor.Views.Pages
             for (int k = 0; k < samples.Count; k++)
                 if (samples[k] > scaleMax) scaleMax = samples[k];
 
-            var geom = new System.Windows.Media.StreamGeometry();
+            var geom = new StreamGeometry();
             using (var ctx = geom.Open())
             {
                 ctx.BeginFigure(new Point(0, 26), isFilled: true, isClosed: true);
@@ -1282,7 +1282,7 @@ namespace SpeedMonitor.Views.Pages
         /// <summary>
         /// This method has an empty body and nothing in this file calls it.
         /// </summary>
-        private static void UpdateMiniWave(System.Windows.Shapes.Path? path, double current, double peak, bool isDownload)
+        private static void UpdateMiniWave(Path? path, double current, double peak, bool isDownload)
         {
         }
 

@@ -14,9 +14,9 @@ namespace SpeedMonitor.Views.Pages
         private IMainWindowHost? _host;
         private int _currentActiveIndex;
 
-        private readonly System.Collections.Generic.List<Border> _cards = new();
-        private readonly System.Collections.Generic.List<Border> _badges = new();
-        private readonly System.Collections.Generic.List<System.Windows.Controls.Button> _applyBtns = new();
+        private readonly List<Border> _cards = new();
+        private readonly List<Border> _badges = new();
+        private readonly List<Button> _applyBtns = new();
 
         private Brush GetActiveBorderBrush()
         {
@@ -162,9 +162,9 @@ namespace SpeedMonitor.Views.Pages
                     _applyBtns[i].Content = isActive ? (isDock ? "Docked" : "Active") : (isDock ? "Dock to Taskbar" : "Apply to Desktop");
                     
                     // Clear local value overrides so the style triggers can execute
-                    _applyBtns[i].ClearValue(System.Windows.Controls.Control.BackgroundProperty);
-                    _applyBtns[i].ClearValue(System.Windows.Controls.Control.BorderBrushProperty);
-                    _applyBtns[i].ClearValue(System.Windows.Controls.Control.ForegroundProperty);
+                    _applyBtns[i].ClearValue(Control.BackgroundProperty);
+                    _applyBtns[i].ClearValue(Control.BorderBrushProperty);
+                    _applyBtns[i].ClearValue(Control.ForegroundProperty);
                     
                     // Swap styles to ensure the triggers are fully active
                     if (isActive && activeBtnStyle != null)
@@ -196,7 +196,7 @@ namespace SpeedMonitor.Views.Pages
             // This marks the Click as handled so containers of the button do not process it as
             // well.
             e.Handled = true;
-            if (sender is System.Windows.Controls.Button btn && btn.Tag is string s && int.TryParse(s, out int index))
+            if (sender is Button btn && btn.Tag is string s && int.TryParse(s, out int index))
             {
                 SetActiveWidgetUI(index);
                 _host?.RequestSelectWidget(index);
